@@ -18,7 +18,7 @@ namespace JalreRio.Net
 				return null;
 
 			byte[] bytes = Encoding.ASCII.GetBytes(signature);
-			byte[] hash = useMD5 ? MD5.Hash(bytes) : SHA1.Create().ComputeHash(bytes);
+			byte[] hash = useMD5 ? MD5.Create().ComputeHash(bytes) : SHA1.Create().ComputeHash(bytes);
 
 			// The uint sum wraps modulo 2^32 in the default unchecked context, so overflow is
 			// silent.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using QLog.Net;
 using JalreRio.Net;
 
 namespace JaldaTro
@@ -205,7 +204,7 @@ namespace JaldaTro
                 var statusStr = l.GetStatusString();
                 DateTime expiry = l.GetExpiryDate();
 
-                bool isExpired = l.GetStatus() != LicenseStatus.OK;
+                bool isExpired = l.GetStatus() != LicenseStatus.Valid;
                 // The cast truncates toward zero, so 2.9 days left shows as 2 and a negative span
                 // shows as a negative count.
                 int days = (int)l.GetCoreTimeLeft().TotalDays;
@@ -238,7 +237,7 @@ namespace JaldaTro
 
                 // Expiry wins over activation state: an expired but active licence still reports
                 // LicenceExpired.
-                res = isExpired ? ResultCode.LicenceExpired : (l.activationKey?.status == "A") ? ResultCode.OK : ResultCode.LicenceInactive;
+                res = isExpired ? ResultCode.LicenseExpired : (l.activationKey?.status == "A") ? ResultCode.OK : ResultCode.LicenseDeactivated;
             }
             if (licenceProductTuples.Count == 0)
             {
@@ -428,7 +427,7 @@ namespace JaldaTro
                 Logger.Log($"Error connecting to activation server!");
                 return ResultCode.LicenceError;
             }
-            else if (deactivateResult.resultCode != LimeReturnCode.OK)
+            else if (deactivateResult.resultCode != LimeReturnCode.SUCCESS)
             {
                 Logger.Log($"Licence deactivation failed (error {deactivateResult.resultCode})");
                 return ResultCode.LicenceError;
@@ -598,17 +597,17 @@ namespace JaldaTro
 
         private static BRIVETORCatalog.Catalog GetCatalog(bool forceOnline = false)
         {
-            var catalog = Downloader.GetOfflineCatalog(quiet: false, checkUpdate: false);
+            var catalog = Downloader.GetOfflineCatalog(loadExpiredCatalog: false, reload: false);
             // The cached catalog is preferred; the network is tried only when no cache loads or
             // when forceOnline is set.
             if (forceOnline || catalog == null)
             {
                 // no offline catalog found, we need at least one online attempt to download it
-                catalog = Downloader.GetCatalog(quiet: true, forceOnline: false);
+                catalog = Downloader.GetCatalog(tryOnline: false, silent: true);
                 if (catalog == null)
                 {
                     // just the latest offline check to see if there's an outdated catalog we can reuse...
-                    catalog = Downloader.GetOfflineCatalog(quiet: true, checkUpdate: false);
+                    catalog = Downloader.GetOfflineCatalog(loadExpiredCatalog: true, reload: false);
                     if (catalog != null)
                         Logger.Log("Warning: could not update product Catalog - using outdated cached Catalog!");
                 }

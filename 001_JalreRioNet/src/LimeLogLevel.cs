@@ -1,0 +1,7 @@
+namespace JalreRio.Net
+{
+	public enum LimeLogLevel
+	{
+		INFO
+	}
+}
