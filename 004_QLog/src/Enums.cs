@@ -63,7 +63,12 @@ namespace QLog
         /// </summary>
         Verbose,
 
-        Custom
+        Custom,
+
+        /// <summary>
+        /// Not listed in the layout presets, so it takes the Default layout, fields and time format
+        /// </summary>
+        Compact
     }
 
     public enum QLogEvent
@@ -80,7 +85,9 @@ namespace QLog
         Json,
         Csv,
         Xml,
-        Binary
+        Binary,
+        // Not listed in GetFormatter, so it falls back to plain text
+        Compact
     }
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using QLog.Layouts;
 
-namespace QLog
+namespace QLog.Layouts
 {
     /// <summary>
     /// Holds a layout expression, its parsed renderers, the field list for CSV/JSON, and the date

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Reflection;
 using System.IO;
@@ -98,6 +99,8 @@ namespace QLog
             {
                 configReloadTimer.Dispose();
                 FlushAll(2000);
+                // No finalizer runs at exit, so the sinks are closed here to write their footers.
+                Sinks(_configuration).ToList().ForEach(s => s.Dispose());
                 lock (Loggers)
                 {
                     Loggers.Clear();
@@ -256,13 +259,24 @@ namespace QLog
         {
             if (!force & _configuration!=null && Configuration.Persistent) return;
 
+            var previous = _configuration;
             _configuration = config;
 
             Enabled = config == null ? false : config.QLogEnabled;
 
             Router?.UpdateConfig(config);
 
+            // Sinks that only the replaced configuration used are closed, so that their queued
+            // entries and footers reach the files.
+            if (previous != null && previous != config)
+                Sinks(previous).Except(Sinks(config)).ToList().ForEach(s => s.Dispose());
+
             OnConfigurationChanged?.Invoke(config, EventArgs.Empty);
+        }
+
+        static IEnumerable<QLogSink> Sinks(QLogConfig config)
+        {
+            return config?.Rules?.Where(r => r.TargetSinks != null).SelectMany(r => r.TargetSinks).Distinct() ?? Enumerable.Empty<QLogSink>();
         }
 
         public static void ApplyConfiguration(QLogConfig config)

@@ -331,7 +331,7 @@ namespace QLog.Sinks
                 Init();
 
             // check for Datebased rollovers
-            if(DateRotation != DateRotationMode.Single) {                
+            if(DateRotation != DateRotationMode.Single && DateRotation != DateRotationMode.None) {                
                 // Strictly greater than, so an entry stamped exactly at the boundary stays in the
                 // current file.
                 if (item.Timestamp.LocalDateTime > nextRotation)
