@@ -105,6 +105,9 @@ public static class WinAPI
     [DllImport("kernel32.dll")]
     public static extern IntPtr GetConsoleWindow();
 
+    public const int SYMBOLIC_LINK_FLAG_FILE = 0;
+    public const int SYMBOLIC_LINK_FLAG_DIRECTORY = 1;
+
     /// <summary>
     /// dwFlags set to 1 creates a directory link; 0 creates a file link.
     /// </summary>

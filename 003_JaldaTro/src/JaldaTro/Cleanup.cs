@@ -405,7 +405,7 @@ namespace JaldaTro
             {
                 //delete any BRIVETOR package registry entries...
                 //Note that these are stored HKLM!!
-                RegistryHelper.HKLMdeleteSubKey(BRIVETORRegistryPackages);
+                RegistryHelper.HKLMdeleteSubKey("", BRIVETORRegistryPackages, true);
             }
             catch (System.Exception ex)
             {

@@ -136,4 +136,40 @@ namespace JaldaTro
         public int verifyDaysRemaining;
         public string username;
     }
+
+    /// <summary>
+    /// Data contract of one dependency or add-on row of a package, as the package table holds it.
+    /// </summary>
+    [DataContract]
+    public class ComponentInfo
+    {
+        [DataMember]
+        public string name { get; set; }
+        [DataMember]
+        public string ask { get; set; }
+        [DataMember]
+        public string minVersion { get; set; }
+        [DataMember]
+        public string maxVersion { get; set; }
+        [DataMember]
+        public string install { get; set; }
+        [DataMember]
+        public string show { get; set; }
+        [DataMember]
+        public string primary { get; set; }
+        [DataMember]
+        public string embedFileName { get; set; }
+
+        public ComponentInfo(string name, string ask, string minVersion, string maxVersion, string install, string show, string primary, string embedFileName)
+        {
+            this.name = name;
+            this.ask = ask;
+            this.minVersion = minVersion;
+            this.maxVersion = maxVersion;
+            this.install = install;
+            this.show = show;
+            this.primary = primary;
+            this.embedFileName = embedFileName;
+        }
+    }
 }

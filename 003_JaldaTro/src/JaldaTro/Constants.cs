@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
-using QLib;
 
 namespace JaldaTro
 {
@@ -47,7 +46,7 @@ namespace JaldaTro
         }
 
         static string TalvavanDir = Platform.isWindows ? "Talvavan" : "obviro";
-        static string CommonAppData = QLib.OSEnvironment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, QLib.X86RedirectMode.x64);
+        static string CommonAppData = OSEnvironment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, X86RedirectMode.x64);
         internal static string TalvavanDataRoot = System.IO.Path.Combine(CommonAppData, TalvavanDir);
         public static string TalvavanData = Platform.isWindows ? TalvavanDataRoot : System.IO.Path.Combine(TalvavanDataRoot, "data");
         public static string BRIVETORData = System.IO.Path.Combine(TalvavanData, "brivetor");
@@ -74,8 +73,8 @@ namespace JaldaTro
 
         public static string BRIVETORBinaries = System.IO.Path.Combine(CommonAppData, TalvavanDir, "bin");
         public static string TalvavanAppDir = Platform.isLinux ? "obviro" : "Talvavan";
-        public static string TalvavanApps = System.IO.Path.Combine(QLib.OSEnvironment.GetFolderPath(Environment.SpecialFolder.ProgramFiles, QLib.X86RedirectMode.x64), TalvavanAppDir);
-        public static string TalvavanAppSupport = System.IO.Path.Combine(QLib.OSEnvironment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles, QLib.X86RedirectMode.x64), TalvavanAppDir);
+        public static string TalvavanApps = System.IO.Path.Combine(OSEnvironment.GetFolderPath(Environment.SpecialFolder.ProgramFiles, X86RedirectMode.x64), TalvavanAppDir);
+        public static string TalvavanAppSupport = System.IO.Path.Combine(OSEnvironment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles, X86RedirectMode.x64), TalvavanAppDir);
 
         // LIME Directories
         public static string LIMELicenseRoot = System.IO.Path.Combine(Constants.TalvavanData, "lime"); // Folder containing all the component's license files

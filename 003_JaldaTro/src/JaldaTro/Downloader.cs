@@ -61,7 +61,7 @@ namespace JaldaTro
                 {
                     // Without a valid login, null is returned unless fallBackToCache is set; the
                     // fallback result is returned but not kept in the shared field.
-                    if (LimeLogin.CheckLogin(false, silent) != LimeReturnCode.SUCCESS)
+                    if (LimeLogin.CheckLogin(false, silent) != ResultCode.OK)
                     {
                         if (fallBackToCache)
                         {
@@ -214,7 +214,7 @@ namespace JaldaTro
 
             try
             {
-                if (LimeLogin.CheckLogin(false) != LimeReturnCode.SUCCESS)
+                if (LimeLogin.CheckLogin(false) != ResultCode.OK)
                 {
                     return null;
                 }

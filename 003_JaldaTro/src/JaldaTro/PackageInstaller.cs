@@ -103,7 +103,7 @@ namespace JaldaTro
                         config.CustomInstallPath = Path.Combine(config.CustomInstallPath, package?.Properties?.Version);
                     }
 
-                    var newConfigPath = Path.Combine(Constants.BRIVETORPackageCache, Path.GetFileNameWithoutExtension(info.PackageFile) + "_" + Path.GetFileName(info.configPath));
+                    var newConfigPath = Path.Combine(Constants.BRIVETORPackageCache, Path.GetFileNameWithoutExtension(info.PackageFile) + "_" + Constants.BRIVETORInstallConfig);
                     if (FileHelper.CopyFile(info.configPath, newConfigPath, true) < 0)
                     {
                         ReportProgressController.UpdateProgress(runInfo, ExecuteStep.Prepare, -1, "Cannot Copy Configuration File", ProgressMessageType.Info);
@@ -1849,7 +1849,7 @@ namespace JaldaTro
                         Process[] procs = Process.GetProcessesByName(process);
                         if (Util.GetColumnValue(row_temp, "AskUser", false))
                         {
-                            bool isgui = runInfo.GUIMode == UIMode.Full;
+                            bool isgui = runInfo.GUIMode == UIMode.Interactive;
                             if (runInfo.isMultifolder && isgui && !byForce)
                             {
                                 continue;

@@ -1,4 +1,3 @@
-using QLogger.Net;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -52,7 +52,7 @@ namespace JaldaTro
         {
             this.RSAKeyXml = RSAKeyXml;
             Compression = compression;
-            Encryption = RSAKeyXml == null ? EncryptMethod.None : EncryptMethod.RSA4096;
+            Encryption = RSAKeyXml == null ? EncryptMethod.None : EncryptMethod.RSA;
             setAESKey(AESKey);
         }
 

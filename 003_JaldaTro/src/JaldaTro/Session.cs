@@ -1359,7 +1359,7 @@ namespace JaldaTro
             {
                 using (var client = new HttpClient())
                 {
-                    var response = client.GetAsync(("http://www.connectivity-check.example")).Result;
+                    var response = client.GetAsync((Environment.GetEnvironmentVariable("OBVIRO_SERVER_URL", EnvironmentVariableTarget.Process) ?? "http://www.connectivity-check.example")).Result;
                     return (response != null && response.IsSuccessStatusCode);
                 }
             }

@@ -30,11 +30,12 @@ namespace JaldaTro
         static private HttpClientHandler httpHandler;
         private const string CLIENT_ID = "YOUR_CLIENT_ID";
         private const string CLIENT_SECRET = "YOUR_CLIENT_SECRET";
-        private const string ENDPOINT_URL = "https://gateway.example/lime/";
-        private string TOKEN_URL = "https://gateway.example/api/lime/token";
+        private static string SERVER_URL => Environment.GetEnvironmentVariable("OBVIRO_SERVER_URL", EnvironmentVariableTarget.Process)?.TrimEnd('/');
+        private static string ENDPOINT_URL => SERVER_URL == null ? "https://gateway.example/lime/" : SERVER_URL + "/lime/";
+        private string TOKEN_URL = SERVER_URL == null ? "https://gateway.example/api/lime/token" : SERVER_URL + "/api/lime/token";
 
 
-        private const string REVOKE_TOKEN_URL = "https://gateway.example/api/lime/revoke";
+        private static string REVOKE_TOKEN_URL => SERVER_URL == null ? "https://gateway.example/api/lime/revoke" : SERVER_URL + "/api/lime/revoke";
 
 
         public SessionManager()

@@ -323,6 +323,7 @@ namespace JaldaTro
         ConfigUpdateError,
         PublishError,
         UnableToBuildInstaller,
+        ComponentInUse = 58, // a reboot is needed because a component is in use
 
         // Unexpected and rare errors at the end (0: OK)
 

@@ -10,7 +10,7 @@ namespace JaldaTro
             return v1.FullVersion().CompareTo(v2.FullVersion());
         }
 
-        public static Version ParseFull(string version)
+        public static Version ParseFull(this string version)
         {
             Version p;
             if (Version.TryParse(version, out p))

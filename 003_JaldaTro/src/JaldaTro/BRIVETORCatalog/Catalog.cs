@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.Serialization;
-using QLog.Net;
-using static JaldaTro.BRIVETORCatalog.Enums;
 namespace JaldaTro.BRIVETORCatalog
 {
     /// <summary>

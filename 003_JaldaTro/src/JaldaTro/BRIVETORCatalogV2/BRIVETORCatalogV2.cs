@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
-using QLog.Core;
 using JaldaTro.BRIVETORCatalog;
 using System.IO;
 
