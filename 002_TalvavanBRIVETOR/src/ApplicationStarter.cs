@@ -18,7 +18,7 @@ public static JaldaTro.ResultCode Start(List<string> args, bool wait = false)
     if (args == null || args.Count == 0)
     {
         Program.PrintMessage("[BRIVETOR] Missing Start args", true);
-        return JaldaTro.ResultCode.errBadCommandLine;
+        return JaldaTro.ResultCode.InvalidSyntax;
     }
 
     string appToStart = args[0];
@@ -55,7 +55,7 @@ public static JaldaTro.ResultCode Start(List<string> args, bool wait = false)
     if ((products == null) || (products.Count == 0))
     {
         Program.PrintMessage((product == null) ? "[BRIVETOR] No BRIVETOR products are installed." : $"[BRIVETOR] Product '{product}' is not installed.", true);
-        return JaldaTro.ResultCode.errComponentNotInstalled;
+        return JaldaTro.ResultCode.NotInstalled;
     }
 
     // The first product whose install folder holds the file wins; later products are not checked.
@@ -70,7 +70,7 @@ public static JaldaTro.ResultCode Start(List<string> args, bool wait = false)
             if (Shell.executeShellCommand(appFile, appArgs, out returnCode, wait) == false)
             {
                 Program.PrintMessage("[BRIVETOR] Failed to run application!", true);
-                return JaldaTro.ResultCode.errExecutingCustomAction;
+                return JaldaTro.ResultCode.ScriptRunError;
             }
 
             // The application's own exit code is returned cast to a ResultCode, so its numbers
@@ -80,7 +80,7 @@ public static JaldaTro.ResultCode Start(List<string> args, bool wait = false)
     }
 
     Program.PrintMessage("[BRIVETOR] ERROR: Cannot find specified application.", true);
-    return JaldaTro.ResultCode.errNoFilestoInstall;
+    return JaldaTro.ResultCode.FileNotFound;
 }
 
     }

@@ -201,7 +201,7 @@ namespace Talvavan.BRIVETOR
                             // For Start, the rest of the raw command line after the application is
                             // kept as one string, which keeps its original quoting and spacing;
                             // the parse stops here.
-                            Match match = Regex.Match(Environment.CommandLine, "(/wait\\s+|start\\s+)+\\s*\"?" + Regex.Escape(arg) + "\"?\\s+(.*)$");
+                            Match match = Regex.Match(Environment.CommandLine, "([-/]wait\\s+|start\\s+)+\\s*\"?" + Regex.Escape(arg) + "\"?\\s+(.*)$");
 
                             Args.Add(arg);                      // the application target of the start command
                             Args.Add(match.Groups[2].Value);    // the remainder of the command line (all the arguments after our application)

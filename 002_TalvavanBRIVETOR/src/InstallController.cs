@@ -117,7 +117,7 @@ namespace Talvavan.BRIVETOR
                 isOK = false;
                 Logger.Log(ex);
 
-                runtime.Result = ResultCode.errUnexpected;
+                runtime.Result = ResultCode.Exception;
                 runtime.message = ex.Message + "\n\n" + ex.ToString();
                 runtime.messageType = ProgressMessageType.Error;
 
@@ -149,7 +149,7 @@ namespace Talvavan.BRIVETOR
             // original path is kept in SourcePackageFile.
             if ((runtime.Command.ToLower() == "install") && FileHelper.isNetworkPath(runtime.PackageFile))
             {
-                runtime.UIstep = UIStep.copying;
+                runtime.UIstep = UIStep.CacheCopy;
                 InstallController.ReportProgress(runtime);
 
                 string target = FileHelper.safePathCombine(Constants.BRIVETORPackageCache, Path.GetFileName(runtime.PackageFile));
@@ -161,8 +161,8 @@ namespace Talvavan.BRIVETOR
                 }
                 else
                 {
-                    runtime.Result = JaldaTro.ResultCode.errUnexpected;
-                    runtime.messageType = ProgressMessageType.Warn;
+                    runtime.Result = JaldaTro.ResultCode.Exception;
+                    runtime.messageType = ProgressMessageType.Warning;
                     runtime.message = "Failed to copy package to Cache, continuing with original network location (might be slower)";
                     InstallController.ReportProgress(runtime);
 
@@ -177,7 +177,7 @@ namespace Talvavan.BRIVETOR
         {
             runtime.Result = PackageLoader.LoadPackage(runtime);
 
-            return (runtime.Result == ResultCode.Success);
+            return (runtime.Result == ResultCode.OK);
         }
 
         static bool step_Splash()
@@ -189,7 +189,7 @@ namespace Talvavan.BRIVETOR
             {
             }
 
-            return (runtime.Result == ResultCode.Success);
+            return (runtime.Result == ResultCode.OK);
         }
 
         static bool step_EULA()
@@ -204,7 +204,7 @@ namespace Talvavan.BRIVETOR
                 }
             }
 
-            return (runtime.Result == ResultCode.Success);
+            return (runtime.Result == ResultCode.OK);
         }
 
         static bool step_Options()
@@ -216,7 +216,7 @@ namespace Talvavan.BRIVETOR
             {
             }
 
-            return (runtime.Result == ResultCode.Success);
+            return (runtime.Result == ResultCode.OK);
         }
 
         static bool step_Execute()
@@ -263,11 +263,11 @@ namespace Talvavan.BRIVETOR
                     break;
 
                 default:
-                    runtime.Result = ResultCode.errInvalidCommand;
+                    runtime.Result = ResultCode.InvalidSyntax;
                     break;
             }
 
-            return (runtime.Result == ResultCode.Success);
+            return (runtime.Result == ResultCode.OK);
         }
 
         static bool step_Check()
@@ -279,12 +279,12 @@ namespace Talvavan.BRIVETOR
                 String currentlyRunning;
                 if (CloseProcess.IsProcessRunning(runtime.Package?.StopProcesses, out currentlyRunning))
                 {
-                    runtime.Result = ResultCode.errProcessClosingFail;
+                    runtime.Result = ResultCode.PreInstallProcessNotClosedError;
                     Logger.LogError("Quit Installation. Please close the following process before installation: {0}.", currentlyRunning);
                 }
             }
 
-            return (runtime.Result == ResultCode.Success);
+            return (runtime.Result == ResultCode.OK);
         }
 
         static void step_Finished()
@@ -311,9 +311,9 @@ namespace Talvavan.BRIVETOR
         {
             switch (runtime.Result)
             {
-                case ResultCode.RebootNeeded:
-                case ResultCode.RebootNeeded_ComponentInUse:
-                case ResultCode.RebootNeeded_FileInUse:
+                case ResultCode.RebootRequired:
+                case ResultCode.ComponentInUse:
+                case ResultCode.FileInUse:
                     break;
             }
         }

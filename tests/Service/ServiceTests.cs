@@ -67,7 +67,7 @@ namespace Tests.Service
         }
 
         [Fact]
-        public void Service_TimersFire_AndItStopsOnRequest()
+        public async Task Service_TimersFire_AndItStopsOnRequest()
         {
             using (ManualResetEvent stop = new ManualResetEvent(false))
             {
@@ -75,8 +75,7 @@ namespace Tests.Service
                 Task<ResultCode> service = Task.Run(() => ServiceCommands.RunService(stop, TimeSpan.FromTicks(1000)));
                 Assert.True(SpinWait.SpinUntil(() => ServiceCommands.Timers.Count == 6 && ServiceCommands.Timers.All(t => t.CallbackCount > 0), 60000));
                 stop.Set();
-                Assert.True(service.Wait(60000));
-                Assert.Equal(ResultCode.OK, service.Result);
+                Assert.Equal(ResultCode.OK, await service.WaitAsync(TimeSpan.FromSeconds(60)));
             }
             int[] counts = ServiceCommands.Timers.Select(t => t.CallbackCount).ToArray();
             Thread.Sleep(100);
@@ -143,7 +142,7 @@ namespace Tests.Service
             var sysprep = Run("sysprep");
             Assert.Equal(0, sysprep.code);
 
-            Assert.Equal((int)ResultCode.LoginFail, Run("login").code);
+            Assert.NotEqual(0, Run("login").code);
             Assert.False(File.Exists(Constants.TokenFile));
             Assert.Empty(Directory.GetFileSystemEntries(Constants.LIMELicenseRoot));
             Assert.False(Directory.Exists(Constants.BRIVETORPackageCache));

@@ -220,9 +220,9 @@ namespace JaldaTro
             {
                 System.Version obj;
                 string highestVersion = "0.0";
-                // Installations must not be null here, and each install.Version must parse,
+                // Installations is null for a single install. Each install.Version must parse,
                 // because the Version constructor throws on bad input.
-                foreach (Installation install in Installations)
+                foreach (Installation install in Installations ?? new List<Installation>())
                 {
                     System.Version current = new System.Version(install.Version);
                     System.Version highest = new System.Version(highestVersion);

@@ -1,0 +1,217 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using JaldaTro;
+using Talvavan.BRIVETOR;
+using Xunit;
+
+namespace Tests.Program
+{
+    /// <summary>
+    /// Each job as a user runs it: the built brivetor.dll as a child process, checked by exit code, output and
+    /// files. Installs go to a temporary folder (-config) and are uninstalled again.
+    /// </summary>
+    public class ProgramTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "progtest-" + Path.GetRandomFileName());
+        readonly string name = "ProgTest" + Path.GetRandomFileName().Replace(".", "");
+        readonly string target;
+        readonly string productID = Guid.NewGuid().ToString();
+
+        public ProgramTests()
+        {
+            target = Path.Combine(dir, "target");
+            Directory.CreateDirectory(Path.Combine(dir, "src", "bin"));
+            Directory.CreateDirectory(Path.Combine(dir, "res"));
+            File.WriteAllText(Path.Combine(dir, "src", "hello.cmd"), "#!/bin/sh\necho \"hello $*\"\nexit 3\n");
+            File.SetUnixFileMode(Path.Combine(dir, "src", "hello.cmd"), (UnixFileMode)0x1ED);
+            File.WriteAllText(Path.Combine(dir, "src", "bin", "data.txt"), "data");
+            File.WriteAllText(Path.Combine(dir, "res", "eula.txt"), "EULA");
+        }
+
+        public void Dispose()
+        {
+            if (ComponentHelper.GetInstalledComponent(name) != null)
+                Run("uninstall", name, "-force", "-config", target);
+            File.Delete(Path.Combine(Constants.BRIVETORPackageRepository, name + ".brivetor"));
+            Directory.Delete(dir, true);
+        }
+
+        // A package as the designer writes it: content to the app folder, a resource set with the EULA.
+        string Package(params string[] settings)
+        {
+            var package = PackageWriter.NewPackage(name, "1.0.0.0", settings);
+            foreach (var (key, value) in new[] { ("txtProductID", productID), ("txtFeatureID", Guid.NewGuid().ToString()), ("StartAfterInstall", "optNone"), ("CreateDefaultReg", "False"), ("txtEULAPath", "eula.txt") })
+                package.Settings[key] = package.Settings.ItemValue(key) ?? value;
+            package.Properties.InstallType = package.Settings.ItemValue("InstallType") ?? Constants.DefaultInstallType;
+            package.StopProcesses = new SerializableTable();
+            PackageWriter.AddFiles(package, "Files", Path.Combine(dir, "src")).Settings["dropSetDestination"] = "[Default AppFolder]";
+            PackageWriter.AddFiles(package, "Setup", Path.Combine(dir, "res"), BRIVETORFileType.Resource).Settings["dropSetDestination"] = "[BRIVETOR Resources]";
+            string file = Path.Combine(dir, name + ".brivetor");
+            PackageWriter.Write(file, package, new QCCParameters(true, CompressMethod.GZIP));
+            return file;
+        }
+
+        static (int code, string output) Run(params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "brivetor.dll"));
+            foreach (string arg in args)
+                start.ArgumentList.Add(arg);
+            using (var process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(120000));
+                return (process.ExitCode, output + error.Result);
+            }
+        }
+
+        void Install(string package)
+        {
+            var (code, output) = Run("install", package, "-config", target);
+            Assert.True(code == 0, output);
+        }
+
+        [Fact]
+        public void InstallWritesFilesAndInfoListsIt()
+        {
+            Install(Package());
+            Assert.Equal("data", File.ReadAllText(Path.Combine(target, "bin", "data.txt")));
+            Assert.Equal(target, ComponentHelper.GetInstalledComponent(name).InstallLocation);
+
+            // info lists the catalog's products with the installed version
+            string catalog = Constants.LinuxCatalogFile, saved = catalog + ".progtest";
+            bool had = File.Exists(catalog);
+            if (had)
+                File.Move(catalog, saved, true);
+            Directory.CreateDirectory(Path.GetDirectoryName(catalog));
+            File.WriteAllText(catalog, "{\"version\":1,\"products\":[{\"id\":\"" + productID + "\",\"name\":\"" + name + "\",\"features\":[]}],\"components\":[],\"packages\":[]}");
+            try
+            {
+                var (code, output) = Run("info", name);
+                Assert.Equal(0, code);
+                Assert.Matches(name + @"\s+v1\.0\.0\.0", output);
+            }
+            finally
+            {
+                File.Delete(catalog);
+                if (had)
+                    File.Move(saved, catalog);
+                else if (Directory.GetFileSystemEntries(Path.GetDirectoryName(catalog)).Length == 0)
+                    Directory.Delete(Path.GetDirectoryName(catalog));
+            }
+        }
+
+        [Fact]
+        public void StartRunsAnInstalledScript()
+        {
+            Install(Package());
+            var (code, output) = Run("start", "-wait", "$" + name + "/hello.cmd", "a", "b");
+            Assert.Equal(3, code);
+            Assert.Contains("hello a b", output);
+            Assert.Equal((int)ResultCode.NotInstalled, Run("start", "$NoSuchProduct/hello.cmd").code);
+        }
+
+        [Fact]
+        public void UninstallByNameRemovesFilesAndRecord()
+        {
+            string config = Path.Combine(dir, "config.json");
+            File.WriteAllText(config, "{\"CustomInstallPath\":\"" + target + "\"}");
+            Assert.Equal(0, Run("install", Package(), "-config", config).code);
+            Assert.True(File.Exists(Path.Combine(target, "hello.cmd")));
+
+            // the target comes back from the install config kept in the cache
+            var (code, output) = Run("uninstall", name, "-silent");
+            Assert.True(code == 0, output);
+            Assert.False(Directory.Exists(target));
+            Assert.Null(ComponentHelper.GetInstalledComponent(name));
+            Assert.Equal((int)ResultCode.NotInstalled, Run("uninstall", name).code);
+        }
+
+        [Fact]
+        public void RepairRestoresAFile()
+        {
+            Install(Package());
+            File.Delete(Path.Combine(target, "bin", "data.txt"));
+            var (code, output) = Run("repair", name);
+            Assert.True(code == 0, output);
+            Assert.True(File.Exists(Path.Combine(target, "bin", "data.txt")));
+        }
+
+        [Theory]
+        [InlineData("getpostinstallupdates", "\"PostInstallUpdates\":[],\"errorCode\":0")]
+        [InlineData("getaddons", "\"AddOns\":[],\"errorCode\":0")]
+        [InlineData("getdependencies", "\"Dependencies\":[],\"errorCode\":0")]
+        [InlineData("getpreinstallchecks", "\"PreInstallChecks\":[],\"errorCode\":0")]
+        [InlineData("getcustomeula", "eula.txt\",\"errorCode\":0")]
+        [InlineData("getreleasenotes", "Release Notes path not set")]
+        [InlineData("gettargetdirectory", "/")]
+        [InlineData("getpackageproperties", "{\"Key\":\"EulafileName\",\"Value\":\"eula.txt\"}")]
+        [InlineData("iscustompathrequired", "True")]
+        public void GetVerbsQueryThePackage(string verb, string expected)
+        {
+            var (code, output) = Run(verb, Package("chkCustomPathRequired", "True"));
+            Assert.Contains(expected, output);
+            Assert.Equal(verb == "getreleasenotes" ? (int)ResultCode.FileNotFound : 0, code);
+        }
+
+        [Fact]
+        public void ExtractWritesFilesAndAnUninstallScript()
+        {
+            string package = Package("InstallType", Constants.ExtractInstallType);
+            Assert.Equal((int)ResultCode.BadInput, Run("install", package, "-config", target).code);
+            var (code, output) = Run("extract", package, "-config", target);
+            Assert.True(code == 0, output);
+            Assert.True(File.Exists(Path.Combine(target, "hello.cmd")));
+            Assert.Null(ComponentHelper.GetInstalledComponent(name));
+
+            // the uninstall line of the script removes the files again
+            string line = File.ReadAllLines(Path.Combine(target, "Uninstall", "Uninstall.sh"))[0];
+            string copy = Path.Combine(target, "Uninstall", name + ".brivetor");
+            Assert.Equal($"brivetor uninstall '{copy}' -silent -config '{target}'", line);
+            Assert.Equal(0, Run("uninstall", copy, "-silent", "-config", target).code);
+            Assert.False(File.Exists(Path.Combine(target, "hello.cmd")));
+        }
+
+        [Fact]
+        public void LicensedPackageWithoutLicenceIsRefusedBeforeAnyFile()
+        {
+            string package = Package("licenseCheckRequired", "True");
+            Assert.Equal((int)ResultCode.LicenceError, Run("install", package, "-config", target).code);
+            Assert.False(Directory.Exists(target));
+            Assert.Null(ComponentHelper.GetInstalledComponent(name));
+        }
+
+        [Fact]
+        public void CheckVerifiesTheLicence()
+        {
+            Assert.Equal((int)ResultCode.LicenceError, Run("check", Package("licenseCheckRequired", "True")).code);
+            Assert.Equal(0, Run("check", Package()).code);
+        }
+
+        [Theory]
+        [InlineData("bogus")]
+        [InlineData("install")]
+        [InlineData("install", "a.brivetor", "-s", "-s")]
+        [InlineData("logout", "extra")]
+        [InlineData("-config")]
+        public void BadCommandLineIsInvalidSyntax(params string[] args)
+        {
+            var (code, output) = Run(args);
+            Assert.Equal((int)ResultCode.InvalidSyntax, code);
+            Assert.Contains("Usage: brivetor", output);
+        }
+
+        [Fact]
+        public void HelpAndVersionPrint()
+        {
+            var (code, output) = Run("help");
+            Assert.Equal(0, code);
+            Assert.Contains("install <package>", output);
+            (code, output) = Run("version");
+            Assert.Equal(0, code);
+            Assert.Equal(typeof(clVerbs).Assembly.GetName().Version.ToString(), output.Trim());
+        }
+    }
+}
