@@ -90,8 +90,6 @@ namespace JaldaTro
 
                         success = prcss.WaitForExit(timeout);
 
-                        prcss.CancelOutputRead();
-                        prcss.CancelErrorRead();
                         if (!success)
                         {
                             // On timeout, output keeps the partial lines plus a marker, and
@@ -112,6 +110,8 @@ namespace JaldaTro
                             exitcode = prcss.ExitCode;
                             output = outputBuilder.ToString();
                         }
+                        prcss.CancelOutputRead();
+                        prcss.CancelErrorRead();
                         string outstr = (output != string.Empty) ? "\n" + output : "<empty>";
                         Logger.Log("Command output: " + outstr);
                     }
