@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
 using JaldaTro;
 using Talvavan.BRIVETOR;
 
@@ -33,6 +34,52 @@ namespace Tests
             for (int i = 0; i + 1 < settings.Length; i += 2)
                 package.Settings[settings[i]] = settings[i + 1];
             return package;
+        }
+
+        /// <summary>
+        /// A package as the designer writes it: the files under sourceDir go to the app folder, those under
+        /// resourceDir (with the EULA, eula.txt) to the package resources. Settings as for NewPackage.
+        /// </summary>
+        public static BRIVETORPackage AppPackage(string name, string version, string sourceDir, string resourceDir, params string[] settings)
+        {
+            var package = NewPackage(name, version, settings);
+            foreach (var (key, value) in new[] { ("txtProductID", Guid.NewGuid().ToString()), ("txtFeatureID", Guid.NewGuid().ToString()), ("StartAfterInstall", "optNone"), ("CreateDefaultReg", "False"), ("txtEULAPath", "eula.txt") })
+                package.Settings[key] = package.Settings.ItemValue(key) ?? value;
+            package.Properties.InstallType = package.Settings.ItemValue("InstallType") ?? Constants.DefaultInstallType;
+            package.StopProcesses = new SerializableTable();
+            AddFiles(package, "Files", sourceDir).Settings["dropSetDestination"] = "[Default AppFolder]";
+            AddFiles(package, "Setup", resourceDir, BRIVETORFileType.Resource).Settings["dropSetDestination"] = "[BRIVETOR Resources]";
+            return package;
+        }
+
+        /// <summary>
+        /// Writes each package named in a catalog in the server stand-in's format (stubs/LimeServer) into
+        /// folder: a package of the catalog's component, product and version holding version.txt. Packages
+        /// of a Licensed product require a licence. Returns the paths written.
+        /// </summary>
+        public static List<string> WriteCatalogPackages(string catalogFile, string folder)
+        {
+            JsonNode catalog = JsonNode.Parse(File.ReadAllText(catalogFile));
+            string src = Directory.CreateTempSubdirectory().FullName, res = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(res, "eula.txt"), "EULA");
+            Directory.CreateDirectory(folder);
+            var files = new List<string>();
+            foreach (JsonNode package in catalog["packages"].AsArray())
+            {
+                JsonNode c = package["componentsV2"][0];
+                JsonNode component = catalog["components"].AsArray().First(x => (string)x["id"] == (string)c["componentId"]);
+                JsonNode product = catalog["products"].AsArray().FirstOrDefault(x => (string)x["id"] == (string)package["productId"]);
+                File.WriteAllText(Path.Combine(src, "version.txt"), (string)c["version"]);
+                var p = AppPackage((string)component["name"], (string)c["version"], src, res, "txtProductName", (string)(product ?? component)["name"],
+                    "txtProductID", (string)product?["id"] ?? Guid.Empty.ToString(), "txtFeatureID", (string)product?["features"][0]["id"] ?? Guid.Empty.ToString(),
+                    "licenseCheckRequired", ((string)product?["productType"] == "Licensed").ToString());
+                p.Properties.ComponentID = Guid.Parse((string)c["componentId"]);
+                files.Add(Path.Combine(folder, (string)c["files"][0]["filename"]));
+                Write(files[files.Count - 1], p, new QCCParameters(true, CompressMethod.GZIP));
+            }
+            Directory.Delete(src, true);
+            Directory.Delete(res, true);
+            return files;
         }
 
         /// <summary>

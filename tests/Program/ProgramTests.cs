@@ -1,6 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using JaldaTro;
 using Talvavan.BRIVETOR;
 using Xunit;
@@ -37,35 +37,15 @@ namespace Tests.Program
             Directory.Delete(dir, true);
         }
 
-        // A package as the designer writes it: content to the app folder, a resource set with the EULA.
         string Package(params string[] settings)
         {
-            var package = PackageWriter.NewPackage(name, "1.0.0.0", settings);
-            foreach (var (key, value) in new[] { ("txtProductID", productID), ("txtFeatureID", Guid.NewGuid().ToString()), ("StartAfterInstall", "optNone"), ("CreateDefaultReg", "False"), ("txtEULAPath", "eula.txt") })
-                package.Settings[key] = package.Settings.ItemValue(key) ?? value;
-            package.Properties.InstallType = package.Settings.ItemValue("InstallType") ?? Constants.DefaultInstallType;
-            package.StopProcesses = new SerializableTable();
-            PackageWriter.AddFiles(package, "Files", Path.Combine(dir, "src")).Settings["dropSetDestination"] = "[Default AppFolder]";
-            PackageWriter.AddFiles(package, "Setup", Path.Combine(dir, "res"), BRIVETORFileType.Resource).Settings["dropSetDestination"] = "[BRIVETOR Resources]";
+            var package = PackageWriter.AppPackage(name, "1.0.0.0", Path.Combine(dir, "src"), Path.Combine(dir, "res"), new[] { "txtProductID", productID }.Concat(settings).ToArray());
             string file = Path.Combine(dir, name + ".brivetor");
             PackageWriter.Write(file, package, new QCCParameters(true, CompressMethod.GZIP));
             return file;
         }
 
-        static (int code, string output) Run(params string[] args)
-        {
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "brivetor.dll"));
-            foreach (string arg in args)
-                start.ArgumentList.Add(arg);
-            using (var process = Process.Start(start))
-            {
-                var error = process.StandardError.ReadToEndAsync();
-                string output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(120000));
-                return (process.ExitCode, output + error.Result);
-            }
-        }
+        static (int code, string output) Run(params string[] args) => Brivetor.Run(null, args);
 
         void Install(string package)
         {

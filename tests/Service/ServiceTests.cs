@@ -42,7 +42,7 @@ namespace Tests.Service
 
         ProcessStartInfo Brivetor(string arguments)
         {
-            ProcessStartInfo start = new ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "brivetor.dll")}\" {arguments}")
+            ProcessStartInfo start = new ProcessStartInfo("dotnet", $"\"{Tests.Brivetor.Dll()}\" {arguments}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,

@@ -62,7 +62,10 @@ namespace JaldaTro
                     return;
                 }
 
-                Catalog catalog = Task.Run(async () => { return await session.GetCatalogForUser(); }).Result;
+                // The server's text is saved as it came: on Linux the same file is also read as the V2
+                // index (CatalogV2Parser), whose fields Catalog does not hold.
+                SessionResponse response = Task.Run(async () => { return await session.SendGetRequest("catalog"); }).Result;
+                Catalog catalog = response != null && response.IsValidResponse ? Json.Deserialize<Catalog>(response.respStr, "yyyy-MM-dd HH:mm:ss.f") : null;
                 if (catalog == null)
                 {
                     Logger.LogError("Failed to download catalog");
@@ -71,7 +74,7 @@ namespace JaldaTro
 
                 currentCatalog = catalog;
                 Directory.CreateDirectory(Path.GetDirectoryName(catalogFile));
-                File.WriteAllText(catalogFile, Json.Serialize<Catalog>(catalog, "yyyy-MM-dd HH:mm:ss.f"));
+                File.WriteAllText(catalogFile, response.respStr);
                 Logger.Log("Catalog updated to version {0}", catalog.version);
             }
             catch (Exception ex)

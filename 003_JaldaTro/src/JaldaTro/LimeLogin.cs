@@ -36,7 +36,7 @@ namespace JaldaTro
                     String username = LimeLogin.CurrentSession.GetLoggedInUser();
                     // Online use needs a user because LIME derives its data folder from it;
                     // offline use may proceed with none.
-                    if (isOnline && String.IsNullOrEmpty(username))
+                    if (isOnline && username == null)
                     {
                         Logger.LogError("Failed to get logged in user information for LIME initialization");
                         return false;
