@@ -47,7 +47,8 @@ namespace Tests.Stub
             {
                 if (Directory.Exists(path))
                     Directory.Delete(path, true);
-                File.Delete(path);
+                else if (File.Exists(path))
+                    File.Delete(path);
                 Move(path + ".stubtest", path);
             }
             Directory.Delete(dir, true);
