@@ -118,6 +118,8 @@ Options: -silent -passive -reduced -interactive -log <folder> -console -userargs
                             return ResultCode.NotInstalled;
                         }
                         info.PackageFile = installed.packageFile;
+                        // the folder it was installed to, which the uninstaller finds only in a saved install config
+                        info.configPath = info.configPath ?? installed.InstallLocation;
                     }
                     InstallController.Run(info);
                     return info.Result;

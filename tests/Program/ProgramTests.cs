@@ -96,12 +96,10 @@ namespace Tests.Program
         [Fact]
         public void UninstallByNameRemovesFilesAndRecord()
         {
-            string config = Path.Combine(dir, "config.json");
-            File.WriteAllText(config, "{\"CustomInstallPath\":\"" + target + "\"}");
-            Assert.Equal(0, Run("install", Package(), "-config", config).code);
+            Install(Package());
             Assert.True(File.Exists(Path.Combine(target, "hello.cmd")));
 
-            // the target comes back from the install config kept in the cache
+            // the target folder comes back from the component's record
             var (code, output) = Run("uninstall", name, "-silent");
             Assert.True(code == 0, output);
             Assert.False(Directory.Exists(target));
