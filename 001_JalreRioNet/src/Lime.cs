@@ -96,7 +96,7 @@ namespace JalreRio.Net
 		public LimeReturnCode ActivateLicenseRequest(string productId, string licenseId, out string request)
 		{
 			request = null;
-			if (string.IsNullOrEmpty(userId) || (string.IsNullOrEmpty(productId) && string.IsNullOrEmpty(licenseId)))
+			if (userId == null || (string.IsNullOrEmpty(productId) && string.IsNullOrEmpty(licenseId)))
 				return LimeReturnCode.INVALID_ARG;
 
 			request = MakeRequest("activateLicenseRequest", new LimeRequest() { userId = userId, productId = Value(productId), licenseGroupId = Value(licenseId) });
@@ -155,7 +155,7 @@ namespace JalreRio.Net
 		public LimeReturnCode RecoverLicenseRequest(out string request)
 		{
 			request = null;
-			if (string.IsNullOrEmpty(userId))
+			if (userId == null)
 				return LimeReturnCode.INVALID_ARG;
 
 			List<string> known = ReadLicenses(licenseRoot).Where(l => SameId(l.activationKey.userId, userId)).Select(l => l.activationKey.licenseActivationId).ToList();
