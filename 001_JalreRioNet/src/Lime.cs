@@ -71,7 +71,7 @@ namespace JalreRio.Net
 			}
 
 			DateTime now = DateTime.UtcNow;
-			foreach (LicenseInfo license in ReadLicenses(currentLicenseRoot ?? DefaultLicenseRoot()))
+			foreach (LicenseInfo license in ReadLicenses(currentLicenseRoot))
 			{
 				LicenseActivationKey key = license.activationKey;
 				if (key.status != ActiveStatus || !SameId(key.userId, currentUserId) || key.computerKey != ComputerKey || key.features == null)
@@ -331,15 +331,6 @@ namespace JalreRio.Net
 		static string LicensePath(string root, string activationId)
 		{
 			return Path.Combine(root, activationId + LicenseExtension);
-		}
-
-		/// <summary>
-		/// The licence folder of the installer when no instance has named one.
-		/// </summary>
-		static string DefaultLicenseRoot()
-		{
-			string appData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-			return OperatingSystem.IsWindows() ? Path.Combine(appData, "Talvavan", "lime") : Path.Combine(appData, "obviro", "data", "lime");
 		}
 
 		static IEnumerable<string> MachineIdentity()

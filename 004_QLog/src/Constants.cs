@@ -16,12 +16,7 @@ namespace QLog
         internal static class KnownLevels
         {
             internal const byte Data = 10;
-            internal const byte Debug = 20;
-            internal const byte Info = 30;
-            internal const byte Warn = 40;
-            internal const byte Error = 50;
             internal const byte Exception = 60;
-            internal const byte Fatal = 70;
         }
 
         // Preset layouts of the detail levels, {$token,width}: a negative width pads on the left

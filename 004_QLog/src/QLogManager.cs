@@ -98,9 +98,10 @@ namespace QLog
             try
             {
                 configReloadTimer.Dispose();
-                FlushAll(2000);
-                // No finalizer runs at exit, so the sinks are closed here to write their footers.
-                Sinks(_configuration).ToList().ForEach(s => s.Dispose());
+                // No finalizer runs at exit, so the sinks are closed here to write their footers;
+                // a sink that did not flush in time is left, so that exit does not wait on it.
+                if (FlushAll(2000))
+                    Sinks(_configuration).ToList().ForEach(s => s.Dispose());
                 lock (Loggers)
                 {
                     Loggers.Clear();
