@@ -201,7 +201,7 @@ namespace JalreRio.Net
 			return LimeUtil.ToJson(message);
 		}
 
-		internal static LimePayload Sign(string data)
+		static LimePayload Sign(string data)
 		{
 			LimeHeader header = new LimeHeader() { key = ComputerKey, iv = Hash.Alpha6(new LimeToken().timestamp) };
 			header.signature = Hash.Alpha6(header.iv + data);

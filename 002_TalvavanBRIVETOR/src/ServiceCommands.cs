@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using JaldaTro;
@@ -105,7 +104,7 @@ namespace Talvavan.BRIVETOR
         {
             string host = Environment.ProcessPath;
             string program = Path.GetFileNameWithoutExtension(host).Equals("dotnet", StringComparison.OrdinalIgnoreCase)
-                ? $"\"{host}\" \"{Assembly.GetEntryAssembly().Location}\"" : $"\"{host}\"";
+                ? $"\"{host}\" \"{Util.AppLocation}\"" : $"\"{host}\"";
             return program + " service";
         }
 
@@ -255,19 +254,8 @@ namespace Talvavan.BRIVETOR
             bool cleaned = Cleanup.CleanLimeRoot();
             Cleanup.CleanupCacheFolder(0, false);
             Cleanup.CleanupTEMPFolder(0);
-            try
-            {
-                // off Windows the package manager's token file holds the sign-in
-                if (!Platform.isWindows && File.Exists(Constants.TokenFile))
-                    File.Delete(Constants.TokenFile);
-                if (Directory.Exists(Constants.BRIVETORPackageCache))
-                    Directory.Delete(Constants.BRIVETORPackageCache, true);
-            }
-            catch (Exception ex)
-            {
-                Logger.LogException(ex, "Sysprep");
-                cleaned = false;
-            }
+            // off Windows the package manager's token file holds the sign-in
+            cleaned &= (Platform.isWindows || FileHelper.safeFileDelete(Constants.TokenFile)) & FileHelper.safeDirectoryDelete(Constants.BRIVETORPackageCache, true);
             if (result == ResultCode.OK && !cleaned)
                 result = ResultCode.IOError;
             Program.PrintMessage(result == ResultCode.OK ? "Sysprep done: signed out, licences, package cache and temp folders removed"

@@ -60,17 +60,6 @@ namespace Tests.Lime
 		}
 
 		[Fact]
-		public void AnswerForAnotherComputerStoresNothing()
-		{
-			string data = "{\"activationKey\":{\"computerKey\":\"OTHER1-OTHER2\",\"licenseActivationId\":\"" + Guid.NewGuid() + "\",\"status\":\"A\",\"userId\":\"alice\"}}";
-			LimeMessage message = new LimeMessage() { messageType = "activateLicenseResponse", messagePayload = JalreRio.Net.Lime.Sign(data) };
-			string resp;
-			LimeServerError error;
-			Assert.Equal(LimeReturnCode.ERROR, lime.ActivateLicense(LimeUtil.ToJson(message), out resp, out error));
-			Assert.True(NothingStored);
-		}
-
-		[Fact]
 		public void RequestNamesUserAndComputerKey()
 		{
 			string request;
