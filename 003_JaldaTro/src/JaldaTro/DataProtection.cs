@@ -8,8 +8,9 @@ namespace JaldaTro
     /// <summary>
     /// Protects strings with ASP.NET Core data protection, its key ring kept under
     /// Constants.KeyRoot. The context is the purpose, so data protected under one context does not
-    /// unprotect under another. machineScope false also binds the data to the current OS user, as
-    /// DPAPI's CurrentUser scope does; true lets any user of the machine read it.
+    /// unprotect under another. machineScope false adds the current OS user name as a further
+    /// purpose, so the data unprotects only where the same user name is given; the key ring stays
+    /// shared, so the OS does not bind it to the user. true leaves the user name out.
     /// </summary>
     public static class DataProtection
     {

@@ -35,7 +35,6 @@ namespace JaldaTro
         internal const int CypherBlockLen = 72;
 
         private string path;
-        private FileStream file;
         private QCCParameters parameters;
         private Dictionary<uint, (long offset, QCCBlockHeader header)> index = new Dictionary<uint, (long, QCCBlockHeader)>();
 
@@ -51,8 +50,8 @@ namespace JaldaTro
             parameters = p ?? new QCCParameters(true);
             try
             {
-                file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-                isQCCValid = Open();
+                using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+                    isQCCValid = Open(file);
             }
             catch (Exception ex)
             {
@@ -61,7 +60,7 @@ namespace JaldaTro
             }
         }
 
-        private bool Open()
+        private bool Open(FileStream file)
         {
             var br = new BinaryReader(file);
             if (file.Length < HeaderLen)
@@ -172,28 +171,15 @@ namespace JaldaTro
                     return false;
                 using (FileStream output = File.Create(dest))
                 {
-                    Copy(stream, output);
+                    stream.CopyTo(output);
                     return output.Length == block.OriginalSize;
                 }
             }
         }
 
-        /// <summary>
-        /// Copies through Read(byte[], ...): FileStream.CopyTo would pass over FileSubStream's range limit.
-        /// </summary>
-        internal static void Copy(Stream from, Stream to)
-        {
-            byte[] buffer = new byte[81920];
-            int count;
-            while ((count = from.Read(buffer, 0, buffer.Length)) > 0)
-                to.Write(buffer, 0, count);
-        }
-
         public void Dispose()
         {
             isQCCValid = false;
-            file?.Dispose();
-            file = null;
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Runtime.InteropServices;
 
 namespace JaldaTro
 {
@@ -20,15 +19,7 @@ namespace JaldaTro
             byte[] bytes = new byte[FooterLen];
             fs.Seek(-FooterLen, SeekOrigin.End);
             fs.ReadExactly(bytes);
-            GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            try
-            {
-                footer = Marshal.PtrToStructure<SfxFooter>(handle.AddrOfPinnedObject());
-            }
-            finally
-            {
-                handle.Free();
-            }
+            footer = Util.ByteArrayToStructure<SfxFooter>(bytes);
             return footer.isValid;
         }
 
@@ -62,7 +53,7 @@ namespace JaldaTro
                 using (var payload = new FileSubStream(sfxPath, footer.PayloadOffset, footer.PayloadLength))
                 using (var output = File.Create(targetFile))
                 {
-                    QCCReader.Copy(payload, output);
+                    payload.CopyTo(output);
                     return output.Length == footer.PayloadLength;
                 }
             }

@@ -103,6 +103,17 @@ namespace Talvavan.BRIVETOR
             return base.ReadByte();
         }
 
+        // FileStream.CopyTo reads on to the end of the file; copying through Read stops at the range end.
+        public override void CopyTo(Stream destination, int bufferSize)
+        {
+            byte[] buffer = new byte[bufferSize];
+            int count;
+            while ((count = Read(buffer, 0, buffer.Length)) > 0)
+            {
+                destination.Write(buffer, 0, count);
+            }
+        }
+
         public override long Seek(long offset, SeekOrigin origin)
         {
             // Current is already relative and passes through unchanged.
