@@ -1,11 +1,19 @@
+using System;
 using System.IO;
 using JaldaTro;
 using Xunit;
 
 namespace Tests.JaldaTro
 {
-    public class QccTests
+    /// <summary>
+    /// Loading and self-extracting unpack into the package cache, which is set aside.
+    /// </summary>
+    public class QccTests : IDisposable
     {
+        readonly IDisposable cache = MachineState.SetAside(Constants.BRIVETORPackageCache);
+
+        public void Dispose() => cache.Dispose();
+
         private static string NewDir()
         {
             string dir = Path.Combine(Path.GetTempPath(), "qcctest-" + Path.GetRandomFileName());
@@ -44,7 +52,6 @@ namespace Tests.JaldaTro
             Assert.Equal("QccTest", info.Package.PackageName);
             Assert.Equal("hello package", File.ReadAllText(Path.Combine(info.ResourceFolder, "sub", "readme.txt")));
             info.BRIVETORReader.Dispose();
-            Directory.Delete(info.ResourceFolder, true);
             Directory.Delete(dir, true);
         }
 
@@ -91,7 +98,6 @@ namespace Tests.JaldaTro
             Assert.Equal(ResultCode.OK, SelfExtract.Extract(info));
             Assert.Equal(sfx, info.SourcePackageFile);
             Assert.Equal(File.ReadAllBytes(package), File.ReadAllBytes(info.PackageFile));
-            File.Delete(info.PackageFile);
             Directory.Delete(dir, true);
         }
     }

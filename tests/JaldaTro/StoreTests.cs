@@ -6,17 +6,23 @@ using Xunit;
 namespace Tests.JaldaTro
 {
     /// <summary>
-    /// The settings store and the key ring are pointed at a temporary folder through Constants,
-    /// before the first use, so no test touches the machine's real folders.
+    /// The settings store and the key ring are pointed at a temporary folder through Constants
+    /// for each test, so no test touches the machine's real folders.
     /// </summary>
-    public class StoreTests
+    public class StoreTests : IDisposable
     {
-        static readonly string root = Path.Combine(Path.GetTempPath(), "storetests-" + Guid.NewGuid().ToString("N"));
+        readonly string root = Directory.CreateTempSubdirectory("storetests-").FullName;
+        readonly IDisposable store;
 
-        static StoreTests()
+        public StoreTests()
         {
-            Constants.DBSettings = Path.Combine(root, "settings");
-            Constants.KeyRoot = Path.Combine(root, "keys");
+            store = MachineState.Redirect(root, nameof(Constants.DBSettings), nameof(Constants.KeyRoot));
+        }
+
+        public void Dispose()
+        {
+            store.Dispose();
+            Directory.Delete(root, true);
         }
 
         [Fact]

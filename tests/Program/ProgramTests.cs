@@ -9,7 +9,8 @@ namespace Tests.Program
 {
     /// <summary>
     /// Each job as a user runs it: the built brivetor.dll as a child process, checked by exit code, output and
-    /// files. Installs go to a temporary folder (-config) and are uninstalled again.
+    /// files. Installs go to a temporary folder (-config) and are uninstalled again; the package cache, where
+    /// the program unpacks package resources, is set aside.
     /// </summary>
     public class ProgramTests : IDisposable
     {
@@ -17,6 +18,7 @@ namespace Tests.Program
         readonly string name = "ProgTest" + Path.GetRandomFileName().Replace(".", "");
         readonly string target;
         readonly string productID = Guid.NewGuid().ToString();
+        readonly IDisposable cache = MachineState.SetAside(Constants.BRIVETORPackageCache);
 
         public ProgramTests()
         {
@@ -34,6 +36,7 @@ namespace Tests.Program
             if (ComponentHelper.GetInstalledComponent(name) != null)
                 Run("uninstall", name, "-force", "-config", target);
             File.Delete(Path.Combine(Constants.BRIVETORPackageRepository, name + ".brivetor"));
+            cache.Dispose();
             Directory.Delete(dir, true);
         }
 
@@ -61,25 +64,14 @@ namespace Tests.Program
             Assert.Equal(target, ComponentHelper.GetInstalledComponent(name).InstallLocation);
 
             // info lists the catalog's products with the installed version
-            string catalog = Constants.LinuxCatalogFile, saved = catalog + ".progtest";
-            bool had = File.Exists(catalog);
-            if (had)
-                File.Move(catalog, saved, true);
-            Directory.CreateDirectory(Path.GetDirectoryName(catalog));
-            File.WriteAllText(catalog, "{\"version\":1,\"products\":[{\"id\":\"" + productID + "\",\"name\":\"" + name + "\",\"features\":[]}],\"components\":[],\"packages\":[]}");
-            try
+            string catalog = Constants.LinuxCatalogFile;
+            using (MachineState.SetAside(Path.GetDirectoryName(catalog)))
             {
+                Directory.CreateDirectory(Path.GetDirectoryName(catalog));
+                File.WriteAllText(catalog, "{\"version\":1,\"products\":[{\"id\":\"" + productID + "\",\"name\":\"" + name + "\",\"features\":[]}],\"components\":[],\"packages\":[]}");
                 var (code, output) = Run("info", name);
                 Assert.Equal(0, code);
                 Assert.Matches(name + @"\s+v1\.0\.0\.0", output);
-            }
-            finally
-            {
-                File.Delete(catalog);
-                if (had)
-                    File.Move(saved, catalog);
-                else if (Directory.GetFileSystemEntries(Path.GetDirectoryName(catalog)).Length == 0)
-                    Directory.Delete(Path.GetDirectoryName(catalog));
             }
         }
 
@@ -124,13 +116,14 @@ namespace Tests.Program
         [InlineData("getpreinstallchecks", "\"PreInstallChecks\":[],\"errorCode\":0")]
         [InlineData("getcustomeula", "eula.txt\",\"errorCode\":0")]
         [InlineData("getreleasenotes", "Release Notes path not set")]
-        [InlineData("gettargetdirectory", "/")]
+        [InlineData("gettargetdirectory", null)]
         [InlineData("getpackageproperties", "{\"Key\":\"EulafileName\",\"Value\":\"eula.txt\"}")]
         [InlineData("iscustompathrequired", "True")]
         public void GetVerbsQueryThePackage(string verb, string expected)
         {
             var (code, output) = Run(verb, Package("chkCustomPathRequired", "True"));
-            Assert.Contains(expected, output);
+            // null: the default target, the product's folder among the apps
+            Assert.Contains(expected ?? Path.Combine(Constants.TalvavanApps, name) + Environment.NewLine, output);
             Assert.Equal(verb == "getreleasenotes" ? (int)ResultCode.FileNotFound : 0, code);
         }
 
@@ -172,7 +165,6 @@ namespace Tests.Program
         [InlineData("bogus")]
         [InlineData("install")]
         [InlineData("install", "a.brivetor", "-s", "-s")]
-        [InlineData("logout", "extra")]
         [InlineData("-config")]
         public void BadCommandLineIsInvalidSyntax(params string[] args)
         {

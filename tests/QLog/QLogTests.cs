@@ -15,9 +15,8 @@ namespace Tests.QLog
 {
     /// <summary>
     /// The QLog jobs, run through QLogManager as a caller uses it. Every file goes to a temp folder
-    /// that is deleted afterwards; QLogManager is static, so all QLog tests share one collection.
+    /// that is deleted afterwards.
     /// </summary>
-    [Collection("QLog")]
     public class QLogTests : IDisposable
     {
         readonly string dir = Directory.CreateTempSubdirectory("qlog").FullName;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -19,23 +20,20 @@ namespace Tests.Stub
         const string Tool = "BRIVETOR.Tool", Analyzer = "Analyzer.Core", AnalyzerID = "6dcd0084-e905-47bf-8270-40dac8390d1c";
         readonly string dir = Directory.CreateTempSubdirectory("stubtest-").FullName;
         readonly string catalog = Path.Combine(AppContext.BaseDirectory, "catalog.json");
-        // the machine's settings store, which other tests point Constants.DBSettings away from in this process
-        readonly string settings = Path.Combine(Constants.BRIVETORData, "settings");
-        readonly string[] saved;
+        readonly IDisposable saved;
         readonly string url;
+        readonly Dictionary<string, string> env;
         readonly string[] packages;
         LimeServerHost server;
 
         public StubTests()
         {
-            saved = new[] { Path.Combine(Constants.TalvavanData, "catalog"), Path.GetDirectoryName(Constants.TokenFile), settings, Path.Combine(Constants.TalvavanApps, "BRIVETOR"), Path.Combine(Constants.TalvavanApps, "Analyzer") }
-                .Concat(new[] { Constants.QPMComponentID, Constants.BRIVETORToolComponentID, AnalyzerID }.Select(id => Path.Combine(Constants.BRIVETORPackageCache, id)))
-                .Concat(new[] { "brivetor-tool-1.0.0", "brivetor-tool-1.1.0", "analyzer-1.0.0" }.Select(n => Path.Combine(Constants.BRIVETORPackageRepository, n + ".brivetor"))).ToArray();
-            foreach (string path in saved)
-                Move(path, path + ".stubtest");
+            saved = MachineState.SetAside(new[] { Path.Combine(Constants.TalvavanData, "catalog"), Path.GetDirectoryName(Constants.TokenFile), Constants.DBSettings, Path.Combine(Constants.TalvavanApps, "BRIVETOR"), Path.Combine(Constants.TalvavanApps, "Analyzer"), Constants.BRIVETORPackageCache }
+                .Concat(new[] { "brivetor-tool-1.0.0", "brivetor-tool-1.1.0", "analyzer-1.0.0" }.Select(n => Path.Combine(Constants.BRIVETORPackageRepository, n + ".brivetor"))).ToArray());
             packages = PackageWriter.WriteCatalogPackages(catalog, Path.Combine(dir, "files")).ToArray();
             server = LimeServerHost.Start("http://127.0.0.1:0", new[] { "demo:demo" }, catalog, Path.Combine(dir, "files"), Constants.TalvavanData);
             url = server.Url;
+            env = new Dictionary<string, string> { ["OBVIRO_SERVER_URL"] = url };
         }
 
         public void Dispose()
@@ -43,26 +41,11 @@ namespace Tests.Stub
             server?.Dispose();
             foreach (string name in new[] { Tool, Analyzer }.Where(n => ComponentHelper.GetInstalledComponent(n) != null))
                 Brivetor.Run(null, "uninstall", name, "-force");
-            foreach (string path in saved)
-            {
-                if (Directory.Exists(path))
-                    Directory.Delete(path, true);
-                else if (File.Exists(path))
-                    File.Delete(path);
-                Move(path + ".stubtest", path);
-            }
+            saved.Dispose();
             Directory.Delete(dir, true);
         }
 
-        static void Move(string from, string to)
-        {
-            if (Directory.Exists(from))
-                Directory.Move(from, to);
-            else if (File.Exists(from))
-                File.Move(from, to);
-        }
-
-        (int code, string output) Run(params string[] args) => Brivetor.Run(url, args);
+        (int code, string output) Run(params string[] args) => Brivetor.Run(env, args);
 
         // signed in by login alone: without the package manager's token file
         void Login()
@@ -76,9 +59,9 @@ namespace Tests.Stub
         {
             string credentials = "*" + Constants.BRIVETORIdentity.ToLower() + ".dat";
             Login();
-            Assert.Single(Directory.GetFiles(settings, credentials));
+            Assert.Single(Directory.GetFiles(Constants.DBSettings, credentials));
             Assert.Equal(0, Run("logout").code);
-            Assert.Empty(Directory.GetFiles(settings, credentials));
+            Assert.Empty(Directory.GetFiles(Constants.DBSettings, credentials));
             Assert.Equal((int)ResultCode.LoginFail, Run("license", "refresh").code);
         }
 
