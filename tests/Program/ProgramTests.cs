@@ -35,7 +35,8 @@ namespace Tests.Program
         {
             if (ComponentHelper.GetInstalledComponent(name) != null)
                 Run("uninstall", name, "-force", "-config", target);
-            File.Delete(Path.Combine(Constants.BRIVETORPackageRepository, name + ".brivetor"));
+            if (Directory.Exists(Constants.BRIVETORPackageRepository))
+                File.Delete(Path.Combine(Constants.BRIVETORPackageRepository, name + ".brivetor"));
             cache.Dispose();
             Directory.Delete(dir, true);
         }

@@ -78,7 +78,9 @@ namespace Tests.Stub
         public void LicenseListsNoneAndTheServerRefusesActivation()
         {
             Login();
-            string[] licences = Directory.GetFileSystemEntries(Constants.LIMELicenseRoot);
+            // a licence folder that is not there counts as empty
+            string[] Licences() => Directory.Exists(Constants.LIMELicenseRoot) ? Directory.GetFileSystemEntries(Constants.LIMELicenseRoot) : new string[0];
+            string[] licences = Licences();
             var (code, output) = Run("license", "-console");
             Assert.Equal((int)ResultCode.LicenseNotFound, code);
             Assert.Contains("No valid licences found", output);
@@ -89,7 +91,7 @@ namespace Tests.Stub
             Assert.Contains("'activate' error 501", output);
             Assert.Equal((int)ResultCode.LicenseNotFound, Run("license", "deactivate", Guid.NewGuid().ToString()).code);
             Assert.Equal(0, Run("license", "purge").code);
-            Assert.Equal(licences, Directory.GetFileSystemEntries(Constants.LIMELicenseRoot));
+            Assert.Equal(licences, Licences());
         }
 
         [Fact]
