@@ -25,7 +25,7 @@ namespace JaldaTro
             // must check for null.
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     // Rows with a null or empty name are dropped, matching the rule that an
                     // unnamed component is treated as not installed.
@@ -43,7 +43,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     var component = brivetorDb.GetComponent(ComponentID);
                     // Only a null name is filtered here, so a component with an empty name is
@@ -69,7 +69,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     // Lower-casing both sides makes the match case-insensitive; the value may be
                     // either a product GUID or a product name.
@@ -93,7 +93,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     // A false result means the store reported no deletion, which is only logged as
                     // a warning and never raised to the caller.
@@ -121,7 +121,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     BRIVETORComponent primaryComponent = brivetorDb.GetComponent(componentID);
                     BRIVETORComponent requiredComponent = brivetorDb.GetComponent(requiredComponentID);
@@ -165,7 +165,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     if (brivetorDb.SaveComponent(component))
                     {

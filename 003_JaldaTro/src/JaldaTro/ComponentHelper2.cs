@@ -14,7 +14,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     var component = brivetorDb.GetComponent2(ComponentID);
                     // A record with a null ComponentName counts as not installed.
@@ -32,7 +32,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     // A false return from the store is only logged as a warning; callers get no
                     // signal.
@@ -56,7 +56,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false))
+                using (var brivetorDb = new QIKdb(readOnly: false))
                 {
                     if (brivetorDb.SaveComponent(component))
                     {

@@ -18,7 +18,7 @@ namespace JaldaTro
 		private IQIKDatabase<BRIVETORUserSettings> userSettingsDB;
 		private IQIKDatabase<BRIVETORSettings> settingsDB;
 
-		public QIKdb(bool noRegistry = false)
+		public QIKdb(bool readOnly = false)
 		{
 			componentDB = new FileDb<BRIVETORComponent>(Constants.DBComponents, null);
 			// Both component stores open Constants.DBComponents, so BRIVETORComponent and BRIVETORComponent2

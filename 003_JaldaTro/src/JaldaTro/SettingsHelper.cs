@@ -11,7 +11,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     return brivetorDb.GetUserSettings(OSEnvironment.UserName);
                 }
             }
@@ -28,7 +28,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     return brivetorDb.GetSettings(BRIVETORSettingsType.CurrentProfile);
                 }
             }
@@ -44,7 +44,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     return brivetorDb.GetSettings(BRIVETORSettingsType.Machine);
                 }
             }
@@ -63,7 +63,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     if (brivetorDb.SaveUserSettings(OSEnvironment.UserName, settings))
                     {
                         return true;
@@ -82,7 +82,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     if (brivetorDb.SaveSettings(settings, BRIVETORSettingsType.CurrentProfile))
                     {
                         return true;
@@ -101,7 +101,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     if (brivetorDb.SaveSettings(settings, BRIVETORSettingsType.Machine))
                     {
                         return true;
@@ -119,7 +119,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     // The store's result is returned as-is; exceptions give false.
                     return brivetorDb.DeleteUserSettings(OSEnvironment.UserName);
                 }
@@ -136,7 +136,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     return brivetorDb.DeleteSettings(BRIVETORSettingsType.CurrentProfile);
                 }
             }
@@ -152,7 +152,7 @@ namespace JaldaTro
         {
             try
             {
-                using (var brivetorDb = new QIKdb(noRegistry: false)) {
+                using (var brivetorDb = new QIKdb(readOnly: false)) {
                     return brivetorDb.DeleteSettings(BRIVETORSettingsType.Machine);
                 }
             }
