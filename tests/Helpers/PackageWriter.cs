@@ -165,11 +165,7 @@ namespace Tests
         {
             byte[] program = File.ReadAllBytes(programPath), package = File.ReadAllBytes(packagePath);
             var footer = new SfxFooter { Magic = 0x21584653324B4951UL, Version = 1, PayloadOffset = program.Length, PayloadLength = package.Length, padding = new byte[32] };
-            byte[] bytes = new byte[Sfx.FooterLen];
-            GCHandle handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
-            Marshal.StructureToPtr(footer, handle.AddrOfPinnedObject(), false);
-            handle.Free();
-            File.WriteAllBytes(sfxPath, program.Concat(package).Concat(bytes).ToArray());
+            File.WriteAllBytes(sfxPath, program.Concat(package).Concat(Util.StructureToByteArray(footer)).ToArray());
         }
 
         // Through the project's XML helper, by way of a scratch file beside the package.

@@ -105,16 +105,7 @@ namespace JaldaTro
             if (plain.Length < CypherBlockLen)
                 return false;
 
-            var cypher = new QCCCypherBlock();
-            cypher.Init();
-            cypher.Signature = BitConverter.ToInt32(plain, 0);
-            cypher.KeyLen = plain[4];
-            cypher.IVLen = plain[5];
-            cypher.isDefaultKey = plain[6] != 0;
-            cypher.Reserved = plain[7];
-            Array.Copy(plain, 8, cypher.AESKey, 0, 32);
-            Array.Copy(plain, 40, cypher.AESIV, 0, 32);
-            return parameters.LoadCypherBlock(cypher);
+            return parameters.LoadCypherBlock(Util.ByteArrayToStructure<QCCCypherBlock>(plain));
         }
 
         /// <summary>
