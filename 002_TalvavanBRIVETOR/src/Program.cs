@@ -82,6 +82,24 @@ Options: -silent -passive -reduced -interactive -log <folder> -console -userargs
             return (int)result;
         }
 
+        /// <summary>
+        /// Points info at the package and folder of the installed component it names; false, with a
+        /// message, when that component is not installed.
+        /// </summary>
+        static bool UseInstalled(RuntimeInfo info)
+        {
+            BRIVETORComponent installed = ComponentHelper.GetInstalledComponent(info.ComponentName);
+            if (installed == null)
+            {
+                PrintMessage($"[BRIVETOR] '{info.ComponentName}' is not installed.", true);
+                return false;
+            }
+            info.PackageFile = installed.packageFile;
+            // the folder it was installed to, which the uninstaller finds only in a saved install config
+            info.configPath = info.configPath ?? installed.InstallLocation;
+            return true;
+        }
+
         static ResultCode Run(RuntimeInfo info)
         {
             string dummy;
@@ -108,32 +126,16 @@ Options: -silent -passive -reduced -interactive -log <folder> -console -userargs
                         if (extracted != ResultCode.OK)
                             return extracted;
                     }
-                    else if (CmdLine.Command == clVerbs.Uninstall && !File.Exists(info.PackageFile))
-                    {
-                        // uninstall by the name or ID of an installed component
-                        BRIVETORComponent installed = ComponentHelper.GetInstalledComponent(info.ComponentName);
-                        if (installed == null)
-                        {
-                            PrintMessage($"[BRIVETOR] '{info.ComponentName}' is not installed.", true);
-                            return ResultCode.NotInstalled;
-                        }
-                        info.PackageFile = installed.packageFile;
-                        // the folder it was installed to, which the uninstaller finds only in a saved install config
-                        info.configPath = info.configPath ?? installed.InstallLocation;
-                    }
+                    // uninstall by the name or ID of an installed component
+                    else if (CmdLine.Command == clVerbs.Uninstall && !File.Exists(info.PackageFile) && !UseInstalled(info))
+                        return ResultCode.NotInstalled;
                     InstallController.Run(info);
                     return info.Result;
 
                 case clVerbs.Repair:
-                    BRIVETORComponent component = ComponentHelper.GetInstalledComponent(info.ComponentName);
-                    if (component == null)
-                    {
-                        PrintMessage($"[BRIVETOR] '{info.ComponentName}' is not installed.", true);
+                    if (!UseInstalled(info))
                         return ResultCode.NotInstalled;
-                    }
                     info.Command = clVerbs.Install.ToString();
-                    info.PackageFile = component.packageFile;
-                    info.configPath = info.configPath ?? component.InstallLocation;
                     info.byForce = true;
                     InstallController.Run(info);
                     return info.Result;
