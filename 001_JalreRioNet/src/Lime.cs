@@ -203,7 +203,7 @@ namespace JalreRio.Net
 
 		static LimePayload Sign(string data)
 		{
-			LimeHeader header = new LimeHeader() { key = ComputerKey, iv = Hash.Alpha6(new LimeToken().timestamp) };
+			LimeHeader header = new LimeHeader() { key = ComputerKey, iv = Hash.Alpha6(LimeUtil.ToUnixTime(DateTime.UtcNow)) };
 			header.signature = Hash.Alpha6(header.iv + data);
 			header.signature2 = Hash.Alpha6(header.iv + data, true);
 			return new LimePayload() { data = data, header = LimeUtil.ToJson(header) };
