@@ -41,9 +41,12 @@ namespace Tests.Program
             Directory.Delete(dir, true);
         }
 
-        string Package(params string[] settings)
+        string Package(params string[] settings) => Package(null, settings);
+
+        string Package(Action<BRIVETORPackage> change, string[] settings)
         {
             var package = PackageWriter.AppPackage(name, "1.0.0.0", Path.Combine(dir, "src"), Path.Combine(dir, "res"), new[] { "txtProductID", productID }.Concat(settings).ToArray());
+            change?.Invoke(package);
             string file = Path.Combine(dir, name + ".brivetor");
             PackageWriter.Write(file, package, new QCCParameters(true, CompressMethod.GZIP));
             return file;
@@ -63,6 +66,9 @@ namespace Tests.Program
             Install(Package());
             Assert.Equal("data", File.ReadAllText(Path.Combine(target, "bin", "data.txt")));
             Assert.Equal(target, ComponentHelper.GetInstalledComponent(name).InstallLocation);
+            Assert.InRange(ComponentHelper.GetInstalledComponent(name).DateInstall, DateTime.Now.AddMinutes(-5), DateTime.Now);
+            // no one but the owner may write the installed folders and files
+            Assert.All(new[] { target, Path.Combine(target, "hello.cmd"), Path.Combine(target, "bin", "data.txt") }, path => Assert.False(File.GetUnixFileMode(path).HasFlag(UnixFileMode.OtherWrite), path));
 
             // info lists the catalog's products with the installed version
             string catalog = Constants.LinuxCatalogFile;
@@ -74,6 +80,28 @@ namespace Tests.Program
                 Assert.Equal(0, code);
                 Assert.Matches(name + @"\s+v1\.0\.0\.0", output);
             }
+        }
+
+        [Fact]
+        public void InstallStopsAtAPrerequisiteThatFails()
+        {
+            // the first framework is not selected, the second cannot be downloaded: with or without pre-install checks
+            var frameworks = new SerializableTable();
+            foreach (string column in new[] { "Framework", "Select", "Embed", "URLorServerlocation", "MinVersion", "MaxVersion" })
+                frameworks.Columns.Add(column);
+            frameworks.Rows.Add("Perl", "False", "False", "", "", "");
+            frameworks.Rows.Add("JRE", "True", "False", "http://127.0.0.1:9/jre.exe", "", "");
+            string config = Path.Combine(dir, "config.json");
+            File.WriteAllText(config, "{\"CustomInstallPath\":\"" + target + "\",\"PreInstallChecks\":[\"Perl\",\"JRE\"]}");
+            foreach (string option in new[] { target, config })
+                Assert.Equal((int)ResultCode.FrameworkInstallationError, Run("install", Package(p => p.DependsFrameworks = frameworks, new string[0]), "-config", option).code);
+
+            // an embedded package that is not there
+            var embedded = new SerializableTable();
+            embedded.Columns.Add("PackageFile");
+            embedded.Rows.Add("missing.brivetor");
+            Assert.NotEqual(0, Run("install", Package(p => p.EmbeddedPackages = embedded, new string[0]), "-config", target).code);
+            Assert.Null(ComponentHelper.GetInstalledComponent(name));
         }
 
         [Fact]

@@ -255,9 +255,8 @@ namespace JaldaTro
             get
             {
                 DateTime dt;
-                // The "hh" in this pattern is a 12-hour clock with no AM/PM, so a time such as
-                // 14-05-00 fails to parse and gives MinValue.
-                if (DateTime.TryParseExact(InstallationDate, "yyyy-MM-dd hh-mm-ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out dt))
+                // The pattern that ComponentHelper stores InstallationDate with.
+                if (DateTime.TryParseExact(InstallationDate, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out dt))
                     return dt;
                 return DateTime.MinValue;
             }

@@ -40,13 +40,12 @@ namespace JaldaTro
 
                 //Change the mode of file to 644 for being readable by all user
                 LinuxUtil.changeFileMode(configFilePath, (uint)0x1A4);
-                // The package is copied after the script is written; a failed copy is only logged
-                // by CopyFile, and the method still returns OK.
-                CopyFile(packageFile, uninstallerPackage);
+                // The package is copied after the script is written; a failed copy is logged by
+                // CopyFile and fails the method, as a script that cannot be written does.
+                if (!CopyFile(packageFile, uninstallerPackage))
+                    return ResultCode.WriteError;
             }
-            catch { }
-            // Any exception above is swallowed, so callers always get OK even when the script or
-            // copy was not made.
+            catch { return ResultCode.WriteError; }
             return ResultCode.OK;
         }
 

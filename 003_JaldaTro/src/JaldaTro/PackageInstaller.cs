@@ -594,7 +594,9 @@ namespace JaldaTro
                                 if (framework.Equals(preInstallCheck))
                                 {
                                     isFrameworkFound = true;
-                                    return installDependency(row);
+                                    ResultCode result = installDependency(row);
+                                    if (result != ResultCode.OK)
+                                        return result;
 
                                 }
                             }
@@ -604,7 +606,9 @@ namespace JaldaTro
                     {
                         foreach (DataRow row in package.DependsFrameworks.Rows)
                         {
-                            return installDependency(row);
+                            ResultCode result = installDependency(row);
+                            if (result != ResultCode.OK)
+                                return result;
                         }
                     }
                 }
@@ -654,7 +658,9 @@ namespace JaldaTro
                         if (!string.IsNullOrEmpty(embeddedPackage))
                         {
                             int exitCode;
-                            InstallPackageFile(FileHelper.safePathCombine(runInfo.ResourceFolder, Path.GetFileName(embeddedPackage)), out exitCode, false);
+                            ResultCode result = InstallPackageFile(FileHelper.safePathCombine(runInfo.ResourceFolder, Path.GetFileName(embeddedPackage)), out exitCode, false);
+                            if (result != ResultCode.OK)
+                                return result;
                         }
                     }
                 }
@@ -996,7 +1002,7 @@ namespace JaldaTro
                     Logger.LogError("Error {0} [{1}] installing package {2}", exitCode, (ResultCode)exitCode, packageFile);
                     string err = Path.GetFileName(packageFile) + " was not installed. Reason: " + errorCodeToStr((ResultCode)exitCode);
                     ReportProgressController.UpdateProgress(runInfo, ExecuteStep.Install, -1, err, ProgressMessageType.Warning);
-                    return (ResultCode)exitCode;
+                    return exitCode != 0 ? (ResultCode)exitCode : ResultCode.ErrorInInstallingEmbeddedPackages;
                 }
             }
             catch (Exception ex)
@@ -1268,7 +1274,7 @@ namespace JaldaTro
 
                     string fileDir = Path.GetDirectoryName(fileDest);
                     Directory.CreateDirectory(fileDir);
-                    LinuxUtil.changeFileMode(fileDir, 0x1FF); // 777
+                    LinuxUtil.changeFileMode(fileDir, 0x1ED); // 755
 
                     // Check if this is just a directory to be created
                     if (file.isFolder)
@@ -1281,7 +1287,7 @@ namespace JaldaTro
                         {
                             Directory.CreateDirectory(fileDest);
                         }
-                        LinuxUtil.changeFileMode(fileDest, 0x1FF); // 777
+                        LinuxUtil.changeFileMode(fileDest, 0x1ED); // 755
                     }
                     else
                     {
@@ -1338,7 +1344,7 @@ namespace JaldaTro
                         {                            
                             if (Util.isExecutableBinary(fileDest))
                             {
-                                if (LinuxUtil.changeFileMode(fileDest, 0x1FF)) // 777
+                                if (LinuxUtil.changeFileMode(fileDest, 0x1ED)) // 755
                                 {
                                     Logger.LogDebug("Setting execute permissions for file: {0}", fileDest);
                                 }
@@ -1348,7 +1354,7 @@ namespace JaldaTro
                                 }
                                 runInfo.binaries.Add(fileDest);
                             }
-                            else if (LinuxUtil.changeFileMode(fileDest, 0x1B6)) // 666
+                            else if (LinuxUtil.changeFileMode(fileDest, 0x1A4)) // 644
                             {
                                 Logger.LogDebug("Setting rw permissions for file: {0}", fileDest);
                             }
@@ -1731,7 +1737,7 @@ namespace JaldaTro
                             RegistryHelper.writeValue(RegHive.HKCR, extension, string.Empty, mimeType, RegView.Registry64);
                             RegistryHelper.writeValue(RegHive.HKCR, mimeType, string.Empty, fileDescription, RegView.Registry64);
                             executablePath = BRIVETORAlias.ResolveVariables(executablePath, package, runInfo.ResourceFolder, runInfo.TargetFolder, UIMode.Reduced);
-                            executablePath.Replace(@"\\", @"\");
+                            executablePath = executablePath.Replace(@"\\", @"\");
 
                             //Add Icon path and execute command
                             RegistryHelper.writeValue(RegHive.HKCR, mimeType + @"\defaultIcon", string.Empty, $"\"{icon}\",0", RegView.Registry64);
@@ -1749,6 +1755,7 @@ namespace JaldaTro
             }
             catch (Exception exp)
             {
+                forceErrorCount++;
                 Logger.LogException(exp, "Exception occurred while setting file association");
             }
             return ResultCode.OK;
@@ -1920,7 +1927,7 @@ namespace JaldaTro
             try
             {
                 fileName = fileName.Replace(" ", string.Empty);
-                string extension = Path.GetExtension(downloadURL) ?? ".exe";
+                string extension = String.IsNullOrEmpty(Path.GetExtension(downloadURL)) ? ".exe" : Path.GetExtension(downloadURL);
                 string downloadPath = Path.Combine(Path.GetTempPath(), fileName + extension);
 
                 // If proper framework version for different runtime is not installed, then install it
@@ -1975,8 +1982,7 @@ namespace JaldaTro
             {
                 if (package?.Properties?.InstallType == Constants.ExtractInstallType)
                 {
-                    PackageExtract.CopyUninstaller(runInfo.PackageFile, runInfo.TargetFolder, runInfo.configPath);
-                    return ResultCode.OK;
+                    return PackageExtract.CopyUninstaller(runInfo.PackageFile, runInfo.TargetFolder, runInfo.configPath);
                 }
             }
 
@@ -2380,6 +2386,7 @@ namespace JaldaTro
                 {
                     result = ResultCode.ErrorProcessingComponents;
                     jsonMessage = getDependencyjsonResults(result, AddOnAndDependencyInfo, "Dependencies");
+                    ReportProgressController.UpdateProgress(runInfo, ExecuteStep.Done, -1, jsonMessage, ProgressMessageType.Error);
                     return ResultCode.ErrorProcessingComponents;
                 }
 
@@ -2417,6 +2424,7 @@ namespace JaldaTro
                 {
                     result = ResultCode.ErrorProcessingComponents;
                     jsonMessage = getDependencyjsonResults(result, AddOnAndDependencyInfo, "Addons");
+                    ReportProgressController.UpdateProgress(runInfo, ExecuteStep.Done, -1, jsonMessage, ProgressMessageType.Error);
                     return result;
                 }
 
