@@ -69,6 +69,9 @@ namespace Tests.Stub
         public void LoginFailsOnAWrongPasswordOrWithoutServer()
         {
             Assert.Equal((int)ResultCode.LoginFail, Run("login", "demo", "wrong").code);
+            // a password with no user name, and nothing on the input
+            Console.SetIn(new StringReader(""));
+            Assert.Equal(ResultCode.LoginFail, LimeLogin.Login(null, "demo"));
             server.Dispose();
             server = null;
             Assert.Equal((int)ResultCode.NoConnection, Run("login", "demo", "demo").code);

@@ -690,8 +690,8 @@ namespace JaldaTro
                 }
             }
 
-            // A failed regex match leaves username null and password as passed, so a password-only
-            // call would reach the Trim below with a null username.
+            // A failed regex match leaves username null and password as passed; a password-only
+            // call then goes on with a null username, which Authenticate reports as failed.
             if (username == null && password == null)
             {
                 // no username or password provided - assume we should reuse existing credentials
@@ -706,7 +706,7 @@ namespace JaldaTro
             if (password != null && Regex.IsMatch(password, "\".+\""))
                 password = password.TrimEnd('"').TrimStart('"');
 
-            username = username.Trim();
+            username = username?.Trim();
 
             try
             {

@@ -321,9 +321,8 @@ namespace JaldaTro
             Credentials.Delete(Constants.BRIVETORIdentity);
             LimeApi.setUserId(null);
 
-            // GetAllLicenses returns null on failure, and enumerating that throws here, after the
-            // credentials are already deleted.
-            foreach (JalreRio.Net.LicenseInfo license in GetAllLicenses())
+            // GetAllLicenses returns null on failure, which leaves nothing to deactivate.
+            foreach (JalreRio.Net.LicenseInfo license in GetAllLicenses() ?? new List<JalreRio.Net.LicenseInfo>())
             {
                 if ((license.activationKey != null) &&
                      !string.IsNullOrEmpty(license.activationKey.licenseActivationId))

@@ -66,6 +66,7 @@ namespace JaldaTro
             if (string.IsNullOrEmpty(username))
             {
                 Logger.Log("RequestOauthToken had empty username");
+                httpHandle.Dispose();
                 return tokens;
             }
 
