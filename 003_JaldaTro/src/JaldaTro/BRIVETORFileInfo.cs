@@ -95,7 +95,8 @@ namespace JaldaTro
             // This overload treats the entry as a file before symlink resolution. Only a link to a
             // directory can turn it into a folder.
             this.isFolder = false;
-            this.Filesize = this.isFolder ? 0 : info.Length;
+            // A link to a directory carries the Directory attribute, and Length throws for it.
+            this.Filesize = this.isFolder || info.Attributes.HasFlag(FileAttributes.Directory) ? 0 : info.Length;
             this.SourcePath = info.FullName;
             this.DestPath = destPath ?? info.Name;
             this.Attributes = info.Attributes;

@@ -182,12 +182,14 @@ namespace JaldaTro
                     Logger.Log("Cleanup: Deleting unreferenced BRIVETOR package: " + file.FullName);
                     try
                     {
-                        // A failed delete is skipped silently and not counted.
+                        // A failed delete is skipped silently and not counted. The length is
+                        // read first, since the deleted file has none.
+                        long length = file.Length;
                         File.Delete(file.FullName);
-                        deletedSize += file.Length;
+                        deletedSize += length;
                         fileCount++;
 
-                        if (file.DirectoryName != "BRIVETOR")
+                        if (!file.DirectoryName.Equals(Constants.BRIVETORPackageCacheLegacy, System.StringComparison.InvariantCultureIgnoreCase))
                         {
                             //assumes all cache files/folders other than top-level "BRIVETOR" folder are in-scope for the deletion...
                             if (Directory.GetFileSystemEntries(file.DirectoryName).Length == 0)

@@ -61,9 +61,8 @@ namespace JaldaTro
 
         public static List<string> GetInstalledComponentIDs()
         {
-            // Throws when GetInstalledComponents returned null after a database failure, because
-            // the null list is used without a check.
-            return GetInstalledComponents().Select(c => c.ComponentID.ToString()).ToList();
+            // GetInstalledComponents returns null after a database failure, which gives an empty list.
+            return GetInstalledComponents()?.Select(c => c.ComponentID.ToString()).ToList() ?? new List<string>();
         }
         public static BRIVETORComponent GetInstalledProductCoreComponent(string productID)
         {
@@ -78,7 +77,7 @@ namespace JaldaTro
                     // Only Core-type components qualify; if several match, the first one the
                     // database returns wins.
                     return brivetorDb.GetComponents().Where(c => c.ComponentTypeEnum == ComponentType.Core &&
-                        (c.ProductID.ToString().ToLower() == pid || c.ProductName.ToLower() == pid)).FirstOrDefault();
+                        (c.ProductID.ToString().ToLower() == pid || c.ProductName?.ToLower() == pid)).FirstOrDefault();
                 }
             }
             catch (Exception ex)

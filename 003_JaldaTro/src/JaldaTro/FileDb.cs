@@ -128,10 +128,15 @@ namespace JaldaTro
           return null;
 
         // The date format has to match the one Write serializes with.
-        return Json.Deserialize<T>(System.IO.File.ReadAllText(filepath), "yyyy-MM-dd HH:mm:ss.f");
+        T item = Json.Deserialize<T>(System.IO.File.ReadAllText(filepath), "yyyy-MM-dd HH:mm:ss.f");
+        if (item != null)
+          return item;
       }
       catch { }
 
+      // A record that cannot be read or deserialized keeps no lock.
+      if (writelock)
+        Unlock(id);
       return null;
     }
 

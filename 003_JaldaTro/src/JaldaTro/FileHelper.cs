@@ -146,9 +146,8 @@ namespace JaldaTro
             string toDir = Path.GetDirectoryName(toPath);
             string fromDir = Path.GetDirectoryName(fromPath);
             string relPath = "";
-            // The prefix test is per character, not per folder, so "C:\ab" counts as inside
-            // "C:\a".
-            while (!String.IsNullOrEmpty(fromDir) && !toDir.ToLower().StartsWith(fromDir.ToLower()))
+            // The prefix test is per folder, so "C:\ab" does not count as inside "C:\a".
+            while (!String.IsNullOrEmpty(fromDir) && !(toDir + Path.DirectorySeparatorChar).ToLower().StartsWith(fromDir.TrimEnd('/', '\\').ToLower() + Path.DirectorySeparatorChar))
             {
                 relPath += "../";
                 fromDir = Path.GetDirectoryName(fromDir);

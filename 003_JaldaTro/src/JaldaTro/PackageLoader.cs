@@ -31,6 +31,9 @@ namespace JaldaTro
                 return ResultCode.FileNotFound;
             }
 
+            // An earlier load's package and reader are not handed on for this one.
+            Package = null;
+            BRIVETORReader = null;
             var ret = openBRIVETORFile(info.PackageFile);
             // The package data is read only if the file opened and passed validation.
             if (ret == ResultCode.OK) ret = readBRIVETORPackage();

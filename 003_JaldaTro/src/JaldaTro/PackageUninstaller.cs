@@ -323,7 +323,7 @@ namespace JaldaTro
                             bool uninstall = true;
                             if (bUninstallPackage && uninstall)
                             {
-                                UninstallEmbeddedPackageFile(zippedPackageFileToUninstall);
+                                UninstallEmbeddedPackageFile(zippedPackageFileToUninstall, byForce);
                             }
 
                         }
@@ -1283,8 +1283,8 @@ namespace JaldaTro
                     try
                     {
                         // Waits at most about 10 seconds, checking once a second and killing any
-                        // process still alive. Close() releases only this handle. A later
-                        // HasExited on a closed Process throws, and that is caught below.
+                        // process still alive. The handles are closed once the wait is over, since
+                        // HasExited on a closed Process throws.
                         DateTime endTime = DateTime.Now.AddSeconds(10);
                         bool allClosed = false;
                         while (!allClosed && DateTime.Now < endTime)
@@ -1297,13 +1297,14 @@ namespace JaldaTro
                                     allClosed = false;
                                     p.Kill();
                                 }
-                                p.Close();
                             }
                             if (!allClosed)
                             {
                                 Thread.Sleep(1000);
                             }
                         }
+                        foreach (Process p in processList)
+                            p.Close();
                         if (!allClosed)
                         {
                             Logger.LogWarning("Could not kill process");

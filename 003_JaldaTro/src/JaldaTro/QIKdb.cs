@@ -38,7 +38,9 @@ namespace JaldaTro
 		public void Dispose()
 		{
 			componentDB?.Dispose();
+			componentDB2?.Dispose();
 			settingsDB?.Dispose();
+			userSettingsDB?.Dispose();
 		}
 
 		#region Components

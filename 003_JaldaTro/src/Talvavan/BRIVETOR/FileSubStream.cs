@@ -128,7 +128,8 @@ namespace Talvavan.BRIVETOR
                     offset = offset <= 0 ? offset - (base.Length - subOffset - Length) : offset;
                     break;
             }
-            return base.Seek(offset, origin);
+            // The new position is relative to the range start, as Position reports it.
+            return base.Seek(offset, origin) - subOffset;
         }
     }
 }
