@@ -63,12 +63,12 @@ public static class WinAPI
 
     [DllImport("user32.dll", CharSet = CharSet.Auto, SetLastError = true)]
     static public extern IntPtr SendMessageTimeout(IntPtr hWnd,
-       int Msg, IntPtr wParam, string lParam,
+       uint Msg, IntPtr wParam, string lParam,
        uint fuFlags, uint uTimeout, IntPtr lpdwResult);
 
 
     [DllImport("user32.dll", EntryPoint = "PostMessage")]
-    public static extern int PostMessage(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam);
+    public static extern int PostMessage(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
 
     [DllImport("user32.dll")]
     public static extern IntPtr FindWindow(string className, string caption);

@@ -14,9 +14,9 @@ namespace Talvavan.BRIVETOR
                     // Desktop icon view: Progman, then its SHELLDLL_DefView child, then the
                     // SysListView32 list; an F5 press sent to it refreshes the icons.
                     IntPtr desktopHwndFolderView = WinAPI.FindWindowEx(WinAPI.FindWindowEx(WinAPI.FindWindow("Progman", "Program Manager"), IntPtr.Zero, "SHELLDLL_DefView", null), IntPtr.Zero, "SysListView32", null);
-                    WinAPI.PostMessage(desktopHwndFolderView, (int)WM.WM_KEYDOWN, new IntPtr((int)KEYCODE.VK_F5), IntPtr.Zero);
+                    WinAPI.PostMessage(desktopHwndFolderView, (uint)WM.WM_KEYDOWN, new IntPtr((int)KEYCODE.VK_F5), IntPtr.Zero);
                     // Bit 31 of lParam marks the key transition for the key-up message.
-                    WinAPI.PostMessage(desktopHwndFolderView, (int)WM.WM_KEYUP, new IntPtr((int)KEYCODE.VK_F5), new IntPtr(unchecked((int)0x80000000)));
+                    WinAPI.PostMessage(desktopHwndFolderView, (uint)WM.WM_KEYUP, new IntPtr((int)KEYCODE.VK_F5), new IntPtr(unchecked((int)0x80000000)));
                 }
             }
             catch { }
@@ -28,7 +28,7 @@ namespace Talvavan.BRIVETOR
             {
                 // Broadcast to all top-level windows, abort if hung (flag 2), waiting at most 2000
                 // ms per window.
-                WinAPI.SendMessageTimeout((IntPtr)0xffff, (int)WM.WM_SETTINGCHANGE, IntPtr.Zero, "Environment", 2, 2000, IntPtr.Zero);
+                WinAPI.SendMessageTimeout((IntPtr)0xffff, (uint)WM.WM_SETTINGCHANGE, IntPtr.Zero, "Environment", 2, 2000, IntPtr.Zero);
             }
         }
 
