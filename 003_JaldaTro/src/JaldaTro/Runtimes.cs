@@ -149,57 +149,57 @@ namespace JaldaTro
         }
 
         /// <summary>
-        /// Here the is64bit argument is passed false for the x64 name and true for the x86 name, so
-        /// these read the opposite subkey of isVCRuntimeInstalled.
+        /// Here the is64bit argument is passed true for the x64 name and false for the x86 name, so
+        /// these read the same subkey as isVCRuntimeInstalled.
         /// </summary>
         public static bool isVCRuntime2010x64Installed(out System.Version version)
-        {
-            return getInstalledVCRuntimeVersion(10, out version, false);
-        }
-
-        public static bool isVCRuntime2010x86Installed(out System.Version version)
         {
             return getInstalledVCRuntimeVersion(10, out version, true);
         }
 
-        public static bool isVCRuntime2012x64Installed(out System.Version version)
+        public static bool isVCRuntime2010x86Installed(out System.Version version)
         {
-            return getInstalledVCRuntimeVersion(11, out version, false);
+            return getInstalledVCRuntimeVersion(10, out version, false);
         }
 
-        public static bool isVCRuntime2012x86Installed(out System.Version version)
+        public static bool isVCRuntime2012x64Installed(out System.Version version)
         {
             return getInstalledVCRuntimeVersion(11, out version, true);
         }
 
-        public static bool isVCRuntime2013x64Installed(out System.Version version)
+        public static bool isVCRuntime2012x86Installed(out System.Version version)
         {
-            return getInstalledVCRuntimeVersion(12, out version, false);
+            return getInstalledVCRuntimeVersion(11, out version, false);
         }
 
-        public static bool isVCRuntime2013x86Installed(out System.Version version)
+        public static bool isVCRuntime2013x64Installed(out System.Version version)
         {
             return getInstalledVCRuntimeVersion(12, out version, true);
         }
 
-        public static bool isVCRuntime2015x64Installed(out System.Version version)
+        public static bool isVCRuntime2013x86Installed(out System.Version version)
         {
-            return getInstalledVCRuntimeVersion(14, out version, false);
+            return getInstalledVCRuntimeVersion(12, out version, false);
         }
 
-        public static bool isVCRuntime2015x86Installed(out System.Version version)
+        public static bool isVCRuntime2015x64Installed(out System.Version version)
         {
             return getInstalledVCRuntimeVersion(14, out version, true);
         }
 
+        public static bool isVCRuntime2015x86Installed(out System.Version version)
+        {
+            return getInstalledVCRuntimeVersion(14, out version, false);
+        }
+
         public static bool isVCRuntime2017x64Installed(out System.Version version)
         {
-            return getInstalledVCRuntimeVersion(14, out version, false) && version.Minor > 0;
+            return getInstalledVCRuntimeVersion(14, out version, true) && version.Minor > 0;
         }
 
         public static bool isVCRuntime2017x86Installed(out System.Version version)
         {
-            return getInstalledVCRuntimeVersion(14, out version, true) && version.Minor > 0;
+            return getInstalledVCRuntimeVersion(14, out version, false) && version.Minor > 0;
         }
 
         private static bool getInstalledVCRuntimeVersion(int baseVersion, out System.Version version, bool is64bit)
