@@ -352,8 +352,8 @@ namespace JaldaTro
         public static bool isJREInstalled(JavaVersion javaVer, out System.Version version)
         {
             version = new Version();
-            // Compared as text through ToString, so the result depends on the current culture's
-            // decimal separator.
+            // Compared as text through ToString in the invariant culture, so the decimal separator
+            // is a dot whatever the current culture.
             double ver = 0;
             switch (javaVer)
             {
@@ -389,9 +389,9 @@ namespace JaldaTro
                 foreach (string runtimeVersion in runtimes)
                 {
                     // Any subkey name starting with the version, such as "1.8.0_201", counts as
-                    // installed, but the version output stays empty.
-                    if (runtimeVersion.StartsWith(ver.ToString()))
-                        return true;
+                    // installed, and gives the version with '_' read as '.', here 1.8.0.201.
+                    if (runtimeVersion.StartsWith(ver.ToString(System.Globalization.CultureInfo.InvariantCulture)))
+                        return Version.TryParse(runtimeVersion.Replace('_', '.'), out version);
                 }
             }
             catch (Exception ex) { Logger.LogException(ex); }
