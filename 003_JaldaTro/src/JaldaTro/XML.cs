@@ -39,7 +39,7 @@ namespace JaldaTro
                 return false;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(filename));
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(filename)));
                 XmlSerializer serializer = new XmlSerializer(typeof(T));
                 using (FileStream fileStream = File.Create(filename))
                 {
