@@ -21,7 +21,7 @@ namespace JaldaTro
                 // common desktop. Example: C:\app\tool.exe gives <CommonDesktop>\tool.lnk.
                 if (shortcutPath == null || Directory.Exists(shortcutPath))
                     shortcutPath = Path.Combine(shortcutPath ?? commonDesktopDir, Path.ChangeExtension(Path.GetFileName(target), "lnk"));
-                Uri shortcutParsed = new Uri(shortcutPath);
+                Uri shortcutParsed = new Uri(shortcutPath, UriKind.RelativeOrAbsolute);
                 if (!shortcutParsed.IsAbsoluteUri)
                     shortcutPath = Path.Combine(commonDesktopDir, shortcutPath);
                 if (!shortcutPath.ToLower().EndsWith(".lnk"))
@@ -33,12 +33,13 @@ namespace JaldaTro
                     File.Delete(shortcutPath);
                 }
                 catch { }
+                return true;
             }
             catch (Exception ex)
             {
                 Logger.LogException(ex);
             }
-            return true;
+            return false;
         }
 
         public static bool CreateURLShortcut(string URL, string shortcutPath, string iconPath=null)
@@ -46,7 +47,7 @@ namespace JaldaTro
             try
             {
                 string commonDesktopDir = OSEnvironment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory, X86RedirectMode.x64);
-                Uri shortcutParsed = new Uri(shortcutPath);
+                Uri shortcutParsed = new Uri(shortcutPath, UriKind.RelativeOrAbsolute);
                 if (!shortcutParsed.IsAbsoluteUri)
                     shortcutPath = Path.Combine(commonDesktopDir, shortcutPath);
                 // Any other extension is replaced, e.g. Docs.txt becomes Docs.url.
