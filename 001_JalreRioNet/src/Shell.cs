@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace JalreRio.Net
 {
@@ -27,12 +28,13 @@ namespace JalreRio.Net
 
 					if (process.Start())
 					{
-						// Reading to the end before WaitForExit keeps the child from blocking on a
-						// full stdout pipe.
+						// Reading standard error alongside standard output, both before WaitForExit,
+						// keeps the child from blocking on a full pipe.
+						Task<string> error = process.StandardError.ReadToEndAsync();
 						output = process.StandardOutput.ReadToEnd();
 						// Standard error is returned only when standard output is empty.
 						if (string.IsNullOrEmpty(output))
-							output = process.StandardError.ReadToEnd();
+							output = error.Result;
 
 						process.WaitForExit();
 						exitcode = process.ExitCode;

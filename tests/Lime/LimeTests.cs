@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using JalreRio.Net;
 using Xunit;
 
@@ -84,6 +85,18 @@ namespace Tests.Lime
 			List<LicenseInfo> licenses;
 			Assert.Equal(LimeReturnCode.SUCCESS, lime.GetLicenses(out licenses, true));
 			Assert.Empty(licenses);
+		}
+
+		[Fact]
+		public async Task ShellReadsStdoutWhileChildFillsStderr()
+		{
+			string output = null;
+			int exitcode = -1;
+			Task<bool> run = Task.Run(() => Shell.Execute("sh", "-c \"head -c 100000 /dev/zero >&2; echo done\"", out output, out exitcode));
+			Assert.Same(run, await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(10))));
+			Assert.True(await run);
+			Assert.Equal(0, exitcode);
+			Assert.Equal("done", output.Trim());
 		}
 	}
 }
