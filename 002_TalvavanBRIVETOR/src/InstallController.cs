@@ -52,6 +52,7 @@ namespace Talvavan.BRIVETOR
                     // Listener exceptions are swallowed, so a failing UI never stops the install;
                     // popup listeners are expected to set SelectedButton.
                     OnProgress.Invoke(null, progress);
+                    ret = progress.Reply;
 
                     if (progress.messageType == ProgressMessageType.Popup)
                     {
