@@ -26,7 +26,7 @@ namespace Talvavan.BRIVETOR
 
         /// <summary>
         /// Updates the caller's runtime and reports a fresh copy, so that listeners see only the
-        /// progress fields.
+        /// progress and popup fields; their reply and selected button come back to the runtime.
         /// </summary>
         public static UIReply ReportProgress(RuntimeInfo runInfo, ExecuteStep step, int percent = -1, string message = null, ProgressMessageType msgType = ProgressMessageType.Info)
         {
@@ -36,7 +36,10 @@ namespace Talvavan.BRIVETOR
             runInfo.messageType = msgType;
             runInfo.message = message;
 
-            return ReportProgress(new RuntimeInfo() { Reply = UIReply.OK, executeStep = step, percentage = percent, messageType = msgType, message = message });
+            RuntimeInfo progress = new RuntimeInfo() { Reply = UIReply.OK, executeStep = step, percentage = percent, messageType = msgType, message = message, title = runInfo.title, Buttons = runInfo.Buttons, PopupTimeout = runInfo.PopupTimeout, SelectedButton = runInfo.SelectedButton };
+            runInfo.Reply = ReportProgress(progress);
+            runInfo.SelectedButton = progress.SelectedButton;
+            return runInfo.Reply;
         }
 
         public static UIReply ReportProgress(RuntimeInfo progress)
