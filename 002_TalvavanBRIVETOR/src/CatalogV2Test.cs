@@ -197,13 +197,14 @@ namespace Talvavan.BRIVETOR
 
         /// <summary>
         /// Fetches a direct, non-CDN signed URL, then downloads it to a new temporary file;
-        /// failures are printed and never thrown.
+        /// failures are printed and never thrown, and remove the temporary file.
         /// </summary>
         public void downloadPackage()
         {
+            string targetFile = null;
             try
             {
-                string targetFile = Path.GetTempFileName();
+                targetFile = Path.GetTempFileName();
                 string accessToken = getAccessToken();
                 string tokenId = "f95b2de4-600d-11ea-b4c2-029c63047e30";
                 // Only whether a token is present is printed, never the token itself.
@@ -217,6 +218,7 @@ namespace Talvavan.BRIVETOR
                 if (!Network.Download(firebaseToken, targetFile, accessToken))
                 {
                     Console.WriteLine("  Error downloading file!");
+                    File.Delete(targetFile);
                     return;
                 }
 
@@ -226,6 +228,8 @@ namespace Talvavan.BRIVETOR
             catch (Exception ex)
             {
                 Console.WriteLine("Exception in downloadPackage: " + ex.Message);
+                if (targetFile != null)
+                    File.Delete(targetFile);
             }
         }
 
