@@ -43,7 +43,7 @@ namespace JaldaTro
 
                 BRIVETORCatalog.Component component = catalog.components.Where(c => c.id == product.ComponentID.ToString()).FirstOrDefault();
                 var package = component == null ? null : catalog.GetLatestPackageForComponent(component.id);
-                var components = package?.componentsV2.OrderByDescending(c => new Version(c.version).FullVersion()).FirstOrDefault();
+                var components = package?.componentsV2.Where(c => c.componentId == component.id).OrderByDescending(c => new Version(c.version).FullVersion()).FirstOrDefault();
                 if(components != null)
                 {
                     Version avail = new Version(components.version);

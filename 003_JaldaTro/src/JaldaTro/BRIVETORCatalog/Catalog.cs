@@ -704,24 +704,24 @@ namespace JaldaTro.BRIVETORCatalog
             {
                 case 0://  Comparison requires no versioning.
                     finalComp = GetLatestPackageForComponent(component.id)
-                        ?.componentsV2?.OrderByDescending(c => new Version(c.version).FullVersion())
+                        ?.componentsV2?.Where(c => c.componentId == component.id).OrderByDescending(c => new Version(c.version).FullVersion())
                         .FirstOrDefault();
                     break;
                 case 1://  Branch only comparison.
                     finalComp = GetLatestPackageForComponent(component.id, requestedBranch)
-                        ?.componentsV2?.OrderByDescending(c => new Version(c.version).FullVersion())
+                        ?.componentsV2?.Where(c => c.componentId == component.id).OrderByDescending(c => new Version(c.version).FullVersion())
                         .FirstOrDefault();
                     break;
                 case 2:// version only comparison.
                     versionObj = new Version(requestedVersion);
                     finalComp = GetPackageForComponentVersion(component.id, requestedVersion)
-                        ?.componentsV2?.Where(c => new Version(c.version).Equals(versionObj))
+                        ?.componentsV2?.Where(c => c.componentId == component.id && new Version(c.version).Equals(versionObj))
                         .SingleOrDefault();
                     break;
                 case 3:// version and branch comparison
                     versionObj = new Version(requestedVersion);
                     finalComp = GetPackageForComponentVersion(component.id, requestedVersion, requestedBranch)
-                        ?.componentsV2?.Where(c => new Version(c.version).Equals(versionObj))
+                        ?.componentsV2?.Where(c => c.componentId == component.id && new Version(c.version).Equals(versionObj))
                         .SingleOrDefault();
                     break;
             }
