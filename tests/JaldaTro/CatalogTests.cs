@@ -61,5 +61,50 @@ namespace Tests.JaldaTro
                 Assert.Equal(new Version(1, 0, 0), toInstall);
             }
         }
+
+        // a catalog V2 index whose first product and package files, and first shared package file, are missing
+        void WriteCatalogV2()
+        {
+            void Write(string path, string json)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, json);
+            }
+            string data = Path.Combine(Constants.TalvavanData, "catalog");
+            Write(Constants.LinuxCatalogFile, "{\"version\":3,\"products\":[{\"id\":\"p0\"},{\"id\":\"p1\"}],\"sharedPackages\":[{\"id\":\"s0\"},{\"id\":\"s1\"}]}");
+            Write(Path.Combine(data, "product", "p1.json"), "{\"id\":\"p1\",\"packages\":[{\"id\":\"k0\"},{\"id\":\"k1\"}]}");
+            Write(Path.Combine(data, "package", "k1.json"), $"{{\"id\":\"k1\",\"componentId\":\"{A}\",\"version\":\"1.0.0\"}}");
+            Write(Path.Combine(data, "package", "s1.json"), $"{{\"id\":\"s1\",\"componentId\":\"{B}\",\"version\":\"2.0.0\"}}");
+        }
+
+        [Fact]
+        public void BuildCatalogV2_SkipsAProductWhoseFileIsMissing()
+        {
+            WriteCatalogV2();
+            try
+            {
+                CatalogV2Parser.BuildCatalogV2();
+                Assert.Contains(CatalogV2Parser.packagesList, p => p?.id == "k1");
+                Assert.Contains(CatalogV2Parser.sharedPackagesList, p => p?.id == "s1");
+            }
+            finally
+            {
+                CatalogV2Parser.productsList.Clear();
+                CatalogV2Parser.packagesList.Clear();
+                CatalogV2Parser.sharedPackagesList.Clear();
+            }
+        }
+
+        [Fact]
+        public void SelectAndFetchV2_SkipProductAndPackageFilesThatAreMissing()
+        {
+            WriteCatalogV2();
+            foreach (var (id, package, version) in new[] { (A, "k1", "1.0.0"), (B, "s1", "2.0.0") })
+            {
+                Assert.Equal(package, CatalogV2Parser.SelectComponent(id, null, null, out _)?.id);
+                Assert.Equal(package, CatalogV2Parser.SelectComponent(id, version, null, out _)?.id);
+            }
+            Assert.Equal(ResultCode.Unknown, PackageFetcher.Fetch("Unlisted"));
+        }
     }
 }

@@ -52,10 +52,10 @@ namespace JaldaTro
                 // share the component name the last match wins.
                 foreach (CatalogV2Product catalogProduct in catalogV2.products)
                 {
-                    foreach (ProductV2Package catalogPackage in CatalogV2Parser.GetProduct(catalogProduct.id).packages)
+                    foreach (ProductV2Package catalogPackage in CatalogV2Parser.GetProduct(catalogProduct.id)?.packages ?? new List<ProductV2Package>())
                     {
                         PackageV2 package = CatalogV2Parser.GetPackage(catalogPackage.id);
-                        if (name == package.componentName)
+                        if (name == package?.componentName)
                         {
                             dependentComponent = new Component()
                             {
@@ -73,7 +73,7 @@ namespace JaldaTro
                     foreach (CatalogV2SharedPackage catalogSharedPackage in catalogV2.sharedPackages)
                     {
                         PackageV2 sharedPackage = CatalogV2Parser.GetPackage(catalogSharedPackage.id);
-                        if (name == sharedPackage.componentName)
+                        if (name == sharedPackage?.componentName)
                         {
                             dependentComponent = new Component()
                             {

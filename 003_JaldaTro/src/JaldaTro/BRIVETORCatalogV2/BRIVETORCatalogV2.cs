@@ -88,11 +88,11 @@ namespace JaldaTro.BRIVETORCatalogV2
             }
             foreach (var product in catalogV2.products)
             {
-                // GetProduct returns null for a missing or unreadable file, and reading packages
-                // from null throws here.
+                // GetProduct returns null for a missing or unreadable file; that product adds a
+                // null entry and no packages.
                 ProductV2 retProduct = GetProduct(product.id);
                 productsList.Add(retProduct);
-                foreach (var package in retProduct.packages)
+                foreach (var package in retProduct?.packages ?? new List<ProductV2Package>())
                 {
                     // A missing package file adds a null entry to the list.
                     var retPackage = GetPackage(package.id);
@@ -198,12 +198,11 @@ namespace JaldaTro.BRIVETORCatalogV2
             {
                 ProductV2 retProduct = GetProduct(product.id);
 
-                foreach (var package in retProduct.packages)
+                // A product or package whose file is missing or unreadable is skipped.
+                foreach (var package in retProduct?.packages ?? new List<ProductV2Package>())
                 {
                     var retPackage = GetPackage(package.id);
-                    // A null package from a missing file throws here; this method has no try
-                    // block, so the exception reaches the caller.
-                    if (componentId == retPackage.componentId)
+                    if (componentId == retPackage?.componentId)
                     {
                         if ((branch == String.Empty) || (retPackage.releaseBranch == branch))
                         {
@@ -230,7 +229,7 @@ namespace JaldaTro.BRIVETORCatalogV2
                 foreach (var sharedPackage in catalogV2.sharedPackages)
                 {
                     var retrievedPackage = GetPackage(sharedPackage.id);
-                    if (componentId == retrievedPackage.componentId)
+                    if (componentId == retrievedPackage?.componentId)
                     {
                         if ((branch == String.Empty) || (retrievedPackage.releaseBranch == branch))
                         {
@@ -280,10 +279,10 @@ namespace JaldaTro.BRIVETORCatalogV2
                 foreach (var product in catalogV2.products)
                 {
                     ProductV2 retProduct = GetProduct(product.id);
-                    foreach (var package in retProduct.packages)
+                    foreach (var package in retProduct?.packages ?? new List<ProductV2Package>())
                     {
                         var retPackage = GetPackage(package.id);
-                        if (retPackage.componentId == componentId)
+                        if (retPackage?.componentId == componentId)
                         {
                             if ((branch == String.Empty) || (retPackage.releaseBranch == branch))
                             {
@@ -298,7 +297,7 @@ namespace JaldaTro.BRIVETORCatalogV2
                 foreach (var sharedPackage in catalogV2.sharedPackages)
                 {
                     var retrievedPackage = GetPackage(sharedPackage.id);
-                    if (retrievedPackage.componentId == componentId)
+                    if (retrievedPackage?.componentId == componentId)
                     {
                         if ((branch == String.Empty) || (retrievedPackage.releaseBranch == branch))
                         {
@@ -404,10 +403,10 @@ namespace JaldaTro.BRIVETORCatalogV2
                 {
                     ProductV2 retProduct = GetProduct(product.id);
 
-                    foreach (var package in retProduct.packages)
+                    foreach (var package in retProduct?.packages ?? new List<ProductV2Package>())
                     {
                         var retPackage = GetPackage(package.id);
-                        if (componentName == retPackage.componentName)
+                        if (componentName == retPackage?.componentName)
                         {
                             Version pkgVersion = new Version(retPackage.version);
                             if (pkgVersion > compVersion)
@@ -423,7 +422,7 @@ namespace JaldaTro.BRIVETORCatalogV2
                     foreach (var sharedPackage in catalogV2.sharedPackages)
                     {
                         var retrievedPackage = GetPackage(sharedPackage.id);
-                        if (componentName == retrievedPackage.componentName)
+                        if (componentName == retrievedPackage?.componentName)
                         {
                             Version compVersions = new Version(retrievedPackage.version);
                             if (compVersions > compVersion)
