@@ -62,6 +62,17 @@ namespace Tests.JaldaTro
             }
         }
 
+        [Fact]
+        public void UpgradeProduct_ReturnsTheFailureOfAnUpgrade()
+        {
+            cached.SetValue(null, TwoComponentCatalog());
+            using (var db = new QIKdb())
+                db.SaveComponent(new BRIVETORComponent { ComponentID = Guid.Parse(A), ComponentName = "A", ProductName = "P", Version = "0.9.0" });
+
+            // A's package lists no file tokens, so its upgrade fails
+            Assert.Equal(ResultCode.CatalogError, ProductInstaller.UpgradeProduct("P"));
+        }
+
         // a catalog V2 index whose first product and package files, and first shared package file, are missing
         void WriteCatalogV2()
         {

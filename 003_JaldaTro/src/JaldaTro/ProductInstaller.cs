@@ -10,8 +10,8 @@ namespace JaldaTro
     {
         /// <summary>
         /// Compares product names case-insensitively and upgrades every installed component of that
-        /// product. Returns OK when nothing needs upgrading, and also when some upgrades fail,
-        /// because the results of UpgradePackage are not checked.
+        /// product. Returns OK when nothing needs upgrading or every upgrade succeeds; when some
+        /// upgrades fail, the others still run and the last failure code is returned.
         /// </summary>
         public static ResultCode UpgradeProduct(String productName)
         {
@@ -67,10 +67,15 @@ namespace JaldaTro
             }
             // Upgrades run only after every component has been checked, so the console shows the
             // full status list first.
+            ResultCode result = ResultCode.OK;
             foreach (var upgrade in upgrades)
-                UpgradePackage(upgrade.Item1, upgrade.Item2);
+            {
+                ResultCode res = UpgradePackage(upgrade.Item1, upgrade.Item2);
+                if (res != ResultCode.OK)
+                    result = res;
+            }
 
-            return ResultCode.OK;
+            return result;
         }
 
         static ResultCode UpgradePackage(BRIVETORComponent Info, BRIVETORCatalog.PackageComponent package)
