@@ -81,8 +81,8 @@ namespace JaldaTro
         static ResultCode UpgradePackage(BRIVETORComponent Info, BRIVETORCatalog.PackageComponent package)
         {
             Console.WriteLine($"Upgrading {Info.ComponentName} to v{Info.NewerVersion}");
-            // The check is on fileTokens, but the download uses files[0].
-            if(package.fileTokens == null || package.fileTokens.Count == 0)
+            // The download uses files[0], so a component without files is skipped as well.
+            if(package.fileTokens == null || package.fileTokens.Count == 0 || package.files == null || package.files.Count == 0)
             {
                 Console.WriteLine($"  Invalid file token for {Info.ComponentName}, skipping");
                 return ResultCode.CatalogError;
