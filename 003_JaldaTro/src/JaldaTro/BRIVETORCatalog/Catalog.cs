@@ -411,20 +411,23 @@ namespace JaldaTro.BRIVETORCatalog
             try
             {
                 List<Component> sharedComponents = new List<Component>();
+                // One set for all packages, so a component in several shared packages is added once.
+                HashSet<string> uniqueComponenetIds = new HashSet<string>();
 
                 foreach (Package package in packages)
                 {
-                    // The set is recreated for each package, so only duplicates within one package
-                    // are removed. The same component in two shared packages is added twice.
-                    HashSet<string> uniqueComponenetIds = new HashSet<string>();
                     if (string.Equals(package?.packageType, "Shared", StringComparison.CurrentCultureIgnoreCase))
                     {
                         foreach (PackageComponent packageComponent in package.componentsV2)
                         {
                             if (uniqueComponenetIds.Add(packageComponent.componentId))
                             {
-                                // An id that is not in the catalog adds a null entry to the list.
-                                sharedComponents.Add(GetComponentFromId(packageComponent.componentId));
+                                // An id that is not in the catalog is skipped.
+                                Component sharedComponent = GetComponentFromId(packageComponent.componentId);
+                                if (sharedComponent != null)
+                                {
+                                    sharedComponents.Add(sharedComponent);
+                                }
                             }
                         }
                     }
