@@ -387,8 +387,8 @@ namespace JaldaTro.BRIVETORCatalogV2
         public static Version GetLatestVersionForComponent(string componentName)
         {
 
-            // Still returns 0.0 when nothing matches, and also when an exception occurs part way
-            // through; it returns null only when the catalog cannot be read.
+            // Still returns 0.0 when nothing matches; it returns null when the catalog cannot be
+            // read or an exception occurs part way through.
             Version compVersion = new Version("0.0");
             CatalogV2 catalogV2 = GetCatalogV2();
 
@@ -434,7 +434,7 @@ namespace JaldaTro.BRIVETORCatalogV2
             catch (Exception ex)
             {
                 Logger.LogException(ex, "Exception occured while getting the latest version of component{0}", componentName);
-                return compVersion;
+                return null;
             }
 
             Logger.Log("Latest version found for component {0} is {1}", componentName, compVersion);
