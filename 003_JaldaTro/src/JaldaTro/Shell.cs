@@ -65,10 +65,12 @@ namespace JaldaTro
                     // resolved to a file may still start.
                     if (!System.IO.File.Exists(startInfo.FileName))
                         Logger.Log("Warning: File not found! (may be normal for cmd shell commands)");
-                    // One handler serves both streams. Exceptions, including those from the
-                    // callback, are swallowed so they never escape on the reader threads.
+                    // One handler serves both streams, one line at a time under a lock. Exceptions,
+                    // including those from the callback, are swallowed so they never escape on the
+                    // reader threads.
                     DataReceivedEventHandler outputDataHandler = (sender, e) =>
                     {
+                        lock (outputBuilder)
                         try
                         {
                             if (e.Data == null)
