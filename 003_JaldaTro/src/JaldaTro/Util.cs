@@ -156,10 +156,11 @@ namespace JaldaTro
                 {
                     var fi = new FileInfo(fname);
                     var vi = FileVersionInfo.GetVersionInfo(fname);
-                    // Files without a file version are ignored even when they exist.
+                    // Files without a file version are ignored even when they exist. The version is
+                    // taken from its numeric parts, since the text may carry a suffix after them.
                     if (vi?.FileVersion != null)
                     {
-                        var fv = new Version(vi?.FileVersion).FullVersion();
+                        var fv = new Version(vi.FileMajorPart, vi.FileMinorPart, vi.FileBuildPart, vi.FilePrivatePart).FullVersion();
                         // Both modes use a strict greater-than, so an equal candidate found in a
                         // later folder never replaces an earlier one. Each mode compares only its
                         // own criterion, but both fields are updated together.
@@ -223,10 +224,9 @@ namespace JaldaTro
         {
             if (!row.Table.Columns.Contains(columnName))
                 return defaultValue;
-            // TryParse writes false on failure, so an empty, DBNull or unparsable cell yields
-            // false. defaultValue survives only when the column is missing.
-            bool.TryParse(row[columnName]?.ToString(), out defaultValue);
-            return defaultValue;
+            // An empty, DBNull or unparsable cell yields defaultValue, as a missing column does.
+            bool value;
+            return bool.TryParse(row[columnName]?.ToString(), out value) ? value : defaultValue;
         }
         public static Version GetVersionColumnValue(DataRow row, string columnName)
         {
@@ -269,10 +269,10 @@ namespace JaldaTro
                     using (var br = new BinaryReader(fs))
                     {
                         var value = br.ReadUInt32();
-                        // ReadUInt32 is little-endian, so value >> 16 holds the third and fourth
-                        // bytes of the file. A file shorter than four bytes throws and ends up
+                        // ReadUInt32 is little-endian, so the low 16 bits of value hold the first
+                        // two bytes of the file. A file shorter than four bytes throws and ends up
                         // returning false.
-                        return goodMagicNumber.Contains(value) || goodMagicNumberReverse.Contains((ushort)(value >> 16));
+                        return goodMagicNumber.Contains(value) || goodMagicNumberReverse.Contains((ushort)value);
                     }
                 }
             }
