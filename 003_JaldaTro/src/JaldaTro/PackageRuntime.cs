@@ -65,11 +65,13 @@ namespace JaldaTro
                 // $Silent becomes "silent" only in Minimal UI mode and is removed otherwise.
                 text = Regex.Replace(text, @"\$Silent", (mode == UIMode.Minimal) ? "silent" : "", RegexOptions.IgnoreCase);
 
-                // Each pass replaces the first $Env{NAME} with the process variable or an empty
-                // string; a value that itself contains $Env{...} is expanded on the next pass.
+                // Each pass replaces the next $Env{NAME} with the process variable or an empty
+                // string; the search goes on after the inserted value, so a value that itself
+                // contains $Env{...} is kept as it is.
+                int start = 0;
                 while (true)
                 {
-                    Match match = Regex.Match(text, @"\$Env\{([^\}]+)\}");
+                    Match match = new Regex(@"\$Env\{([^\}]+)\}").Match(text, start);
                     if (!match.Success)
                     {
                         break;
@@ -77,6 +79,7 @@ namespace JaldaTro
                     string value = Environment.GetEnvironmentVariable(match.Groups[1].Value, EnvironmentVariableTarget.Process) ?? "";
                     text = text.Remove(match.Index, match.Length);
                     text = text.Insert(match.Index, value);
+                    start = match.Index + value.Length;
                 }
             }
             return text;
@@ -156,7 +159,7 @@ namespace JaldaTro
                         //custom root value
                         string targetPath = ResolveVariables(customDestination, package, resFolder, targetFolder);
                         if (targetPath.StartsWith("~"))
-                            targetPath = targetPath.Replace("~", Environment.GetEnvironmentVariable("HOME", EnvironmentVariableTarget.Process));
+                            targetPath = Environment.GetEnvironmentVariable("HOME", EnvironmentVariableTarget.Process) + targetPath.Substring(1);
 
                         // Custom destinations return early and get the version folder appended for
                         // multi-folder or multi-install packages.
@@ -256,9 +259,13 @@ namespace JaldaTro
                     if (machineEnvVarValue != null)
                     {
                         DataTable table = new DataTable();
-                        // The value, operator and right side are joined as raw text, e.g. "5>3"
-                        // evaluates to true; text that DataTable cannot parse throws.
-                        isTrue = Convert.ToBoolean(table.Compute($"{machineEnvVarValue}{operatorUsed}{envVarValue}", ""));
+                        // The value, operator and right side are joined as text, e.g. "5>3"
+                        // evaluates to true; a side that is not a number is quoted, so "'abc'='abc'"
+                        // compares text instead of reading a column name. Text that DataTable cannot
+                        // parse throws.
+                        string left = Regex.IsMatch(machineEnvVarValue, @"^-?\d+(\.\d+)?$") ? machineEnvVarValue : $"'{machineEnvVarValue.Replace("'", "''")}'";
+                        string right = Regex.IsMatch(envVarValue, @"^\d+$") ? envVarValue : $"'{envVarValue}'";
+                        isTrue = Convert.ToBoolean(table.Compute($"{left}{operatorUsed}{right}", ""));
                     }
                 }
             }
