@@ -78,13 +78,19 @@ namespace JaldaTro
         /// and you can look at it later to find out if a
         /// timer was called.
         /// </summary>
-        public int TimerCount { get; internal set; }
+        public int TimerCount { get { return timerCount; } internal set { timerCount = value; } }
+        private int timerCount;
 
         // Number of time callback invoked
-        public int CallbackCount { get; internal set; }
+        public int CallbackCount { get { return callbackCount; } internal set { callbackCount = value; } }
+        private int callbackCount;
 
         // Number of time callback skipped due to reentrancy
-        public int ReentryDeniedCount { get; internal set; }
+        public int ReentryDeniedCount { get { return reentryDeniedCount; } internal set { reentryDeniedCount = value; } }
+        private int reentryDeniedCount;
+
+        // Number of callbacks running now, more than one only with AllowReentry
+        private int activeCallbacks;
 
         // Time of last callback invokation
         public DateTime LastCallback { get; private set; }
@@ -166,17 +172,18 @@ namespace JaldaTro
         private void TimerFunctionWrapper(object state)
         {
             // Counts every tick, including the ones skipped below.
-            TimerCount++;
+            Interlocked.Increment(ref timerCount);
             // Ticks can overlap on pool threads. Without AllowReentry an overlapping tick is
             // skipped and counted, not queued. The lock is the instance itself, so outside code
             // locking it also blocks callbacks.
             if (AllowReentry || Monitor.TryEnter(this))       // only one thread can grab timer token
             {
+                Interlocked.Increment(ref activeCallbacks);
                 this.isCallbackActive = true;
                 try
                 {
-                    CallbackCount++;
-                    Logger.Log($"TaskTimer '{Name}' - invoking Callback, CallbackCount = {CallbackCount}");
+                    int count = Interlocked.Increment(ref callbackCount);
+                    Logger.Log($"TaskTimer '{Name}' - invoking Callback, CallbackCount = {count}");
                     LastCallback = DateTime.Now;
                     timerFunction.Invoke(Tag);       // Fire the timer function pointer
 
@@ -186,9 +193,12 @@ namespace JaldaTro
                     Logger.LogException(ex, "Exception in Callback of TaskTimer '" + Name + "'");
                 }
 
-                // Cleared after each callback so a later Start runs normally.
-                StopRequested = false;
-                this.isCallbackActive = false;
+                // Cleared when the last running callback returns so a later Start runs normally.
+                if (Interlocked.Decrement(ref activeCallbacks) == 0)
+                {
+                    StopRequested = false;
+                    this.isCallbackActive = false;
+                }
                 // With AllowReentry no lock was taken, so release only if this thread holds it.
                 if (Monitor.IsEntered(this))     // release our timer function token
                     Monitor.Exit(this);
@@ -196,7 +206,7 @@ namespace JaldaTro
             else
             {
                 Logger.LogWarning("TaskTimer '" + Name + "' - Callback still executing, reentry not allowed!");
-                ReentryDeniedCount++;
+                Interlocked.Increment(ref reentryDeniedCount);
             }
         }
     }
