@@ -53,11 +53,11 @@ namespace JaldaTro
 
                         Logger.Log("Executing script command: " + cmdStr);
 
-                        // Drops the last space-separated token from the command. Only post-install
-                        // runs pass runInfo.userArgs to the shell.
+                        // Drops the space-separated token that mentions userargs from the command.
+                        // Only post-install runs pass runInfo.userArgs to the shell.
                         if (cmdStr.ToLower().Contains("userargs"))
                         {
-                            cmdStr = cmdStr.Substring(0, cmdStr.LastIndexOf(" ")).Trim();
+                            cmdStr = System.Text.RegularExpressions.Regex.Replace(cmdStr, @"\S*userargs\S*", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Trim();
                         }
                         bool result = false;
                         if (postInstall)
