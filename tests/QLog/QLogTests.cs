@@ -8,7 +8,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Xml.Linq;
 using QLog;
+using QLog.Formatters;
 using QLog.Layouts;
+using QLog.Sinks;
 using Xunit;
 
 namespace Tests.QLog
@@ -158,6 +160,17 @@ namespace Tests.QLog
                     Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}  +WARN  hi <&> ""q""\r?\n$", text);
                     break;
             }
+        }
+
+        [Fact]
+        public void BinarySourceFieldsTakeALoggerWithoutName()
+        {
+            var sink = new FileSink(QLogFormat.Binary, dateRotation: DateRotationMode.None, async: false, logSubDir: dir, filePrefix: "src");
+            ((BinaryFormat)sink.Formatter).IncludeSource = true;
+            QLogManager.ApplyConfiguration(new QLogConfig { Rules = { new QLogRule("*", sink) } });
+            new QLogger(null).LogWarn("unnamed");
+            Close();
+            Assert.Contains("unnamed", Encoding.UTF8.GetString(File.ReadAllBytes(Path.Combine(dir, "src.qlog"))));
         }
 
         [Fact]

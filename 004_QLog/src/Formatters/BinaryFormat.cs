@@ -187,12 +187,11 @@ namespace QLog.Formatters
                     // more verbose messages
                     if (flags.HasFlag(QLogBinFlags.SourcePresent))
                     {
-                        // These fields are written without a null check; a null value fails
-                        // BinaryWriter.Write.
-                        bw.Write(item.Hostname);
-                        bw.Write(item.Application);
-                        bw.Write(item.AppVersion);
-                        bw.Write(item.LoggerName);
+                        // A missing value is written as "", since BinaryWriter.Write fails on null.
+                        bw.Write(item.Hostname ?? "");
+                        bw.Write(item.Application ?? "");
+                        bw.Write(item.AppVersion ?? "");
+                        bw.Write(item.LoggerName ?? "");
                     }
 
                     // trace messages
