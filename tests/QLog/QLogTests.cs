@@ -139,7 +139,7 @@ namespace Tests.QLog
                     Assert.Matches(@"^datetime,level,message,logger,trace\r?\n""[-\d :.]+"",""WARN"",""hi <&> """"q"""""",""fmt"",""EachFormatWritesAWholeFile\(\) @ QLogTests\.cs:\d+""\r?\n$", text);
                     break;
                 case QLogFormat.Json:
-                    var entry = JsonDocument.Parse(text, new JsonDocumentOptions { AllowTrailingCommas = true }).RootElement[0];
+                    var entry = JsonDocument.Parse(text).RootElement[0];
                     Assert.Equal(message, entry.GetProperty("message").GetString());
                     Assert.Equal("WARN", entry.GetProperty("level").GetString());
                     break;

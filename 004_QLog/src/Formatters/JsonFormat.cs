@@ -10,17 +10,20 @@ namespace QLog.Formatters
     {
         internal override string Extension { get { return "json"; } }
 
+        // set by the header, so the first entry of a file is written without a leading comma
+        bool first = true;
+
         internal override string Header()
         {
-            // one way or another we have to handle the end case of the last entry... whether that comes from header or footer
-            // we need to not write the comma after the last item.
+            // the comma goes before every entry but the first, so none follows the last item.
+            first = true;
             return "[" + NewLine;
         }
 
         internal override string Footer()
         {
             // please note that calling filter n times will end up with n extra footers... only write it at the end!
-            return "]" + NewLine;
+            return NewLine + "]" + NewLine;
         }
 
         internal override string Format(QLogItem item)
@@ -36,7 +39,9 @@ namespace QLog.Formatters
             for (int i = 0; i < len; i++)
                 json.Add("\"" + fieldNames[i] + "\": \"" + HttpUtility.JavaScriptStringEncode(fields[i]) + "\"");
 
-            return "{" + string.Join(", ", json) + " }," + NewLine;
+            var separator = first ? "" : "," + NewLine;
+            first = false;
+            return separator + "{" + string.Join(", ", json) + " }";
         }
     }
 }
