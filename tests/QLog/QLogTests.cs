@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -188,6 +189,19 @@ namespace Tests.QLog
             Assert.Contains($"  {Environment.MachineName}  verbose  #1  {Environment.ProcessId}/", Read("^verbose"));
             Assert.Matches(@"^level,logger,message\r?\n""WARN"",""fields"",""msg""\r?\n$", Read("^fields"));
             Assert.Matches(@"^\[EXPR\] careful: msg\r?\n$", Read("^expr"));
+        }
+
+        [Fact]
+        public void RuntimeIsTheTimeSinceStartAndANegativeIndentOutdents()
+        {
+            QLogManager.GetFileLogger("run", dir, "run", layout: new QLogLayout("{$runtime}")).LogWarn("msg");
+            QLogManager.GetFileLogger("runfield", dir, "runfield", QLogFormat.Csv, new QLogLayout(new List<LayoutField> { LayoutField.runtime })).LogWarn("msg");
+            var runtime = DateTime.Now - Process.GetCurrentProcess().StartTime;
+            QLogManager.GetFileLogger("outdent", dir, "outdent", layout: new QLogLayout("{$indent,-2,{$message}}")).LogWarn(" a\n    b\n c");
+            Close();
+            foreach (var text in new[] { Read(@"^run\."), Read("^runfield").Split('\n')[1] })
+                Assert.InRange(TimeSpan.Parse(text.Trim().Trim('"')), runtime - TimeSpan.FromSeconds(2), runtime + TimeSpan.FromSeconds(2));
+            Assert.Equal("a\n  b\nc" + Environment.NewLine, Read("^outdent"));
         }
 
         [Fact]

@@ -194,10 +194,10 @@ namespace QLog.Layouts
                 case LayoutOpcode.epoch:
                     return pad(len1, formatEpoch(item.Timestamp));
                 case LayoutOpcode.uptime:
-                    // uptime and runtime both render the time since system boot.
+                    // uptime renders the time since system boot, runtime the time since the process started.
                     return pad(len1, formatUptime(item.Timestamp));
                 case LayoutOpcode.runtime:
-                    return pad(len1, formatUptime(item.Timestamp));
+                    return pad(len1, formatRuntime(item.Timestamp));
                 case LayoutOpcode.timezone:
                     return pad(len1, formatTimestamp(item.Timestamp, "zzz"));
                 case LayoutOpcode.exception:
@@ -323,7 +323,7 @@ namespace QLog.Layouts
                         output.Add(formatUptime(item.Timestamp));
                         break;
                     case LayoutField.runtime:
-                        output.Add(formatUptime(item.Timestamp));
+                        output.Add(formatRuntime(item.Timestamp));
                         break;
                     case LayoutField.timezone:
                         output.Add(formatTimestamp(item.Timestamp, "zzz"));
@@ -513,8 +513,12 @@ namespace QLog.Layouts
 
             string indent = new string(c, Math.Abs(len));
             // The replacement keeps the matched line break ($1) and appends the indent after it;
-            // for a negative len the spaces are only added after newlines here, never removed.
-            text = Constants.regexNewLine.Replace(text, "$1" + indent);     // inserts the right number of spaces after each newline
+            // for a negative len up to that many indent characters are removed at the start of
+            // every line instead.
+            if (len > 0)
+                text = Constants.regexNewLine.Replace(text, "$1" + indent);     // inserts the right number of spaces after each newline
+            else
+                text = Regex.Replace(text, @"(^|\r\n|\n|\r)" + c + "{1," + -len + "}", "$1");
 
             if (len > 0)
                 text = indent + text;   // and a leading indent for the first line (why have a fence if you don't sit on it?)
