@@ -29,9 +29,12 @@ namespace QLog
             {
                 if (!rule.Enabled) continue;
                 // Rules with no sinks are evaluated only when they can stop processing.
-                if (rule.hasSinks | rule.LastRule)
+                if (rule.hasSinks | rule.LastRule | rule.Action == FilterAction.Drop)
                 {
                     bool pass = rule.LoggerMatch(item);
+
+                    // A matching Drop rule discards the entry, as a sink's Drop filter does.
+                    if (rule.Action == FilterAction.Drop & pass) return;
 
                     if (rule.hasSinks && pass)
                     {

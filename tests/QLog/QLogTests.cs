@@ -211,6 +211,7 @@ namespace Tests.QLog
                 <rule logger='R.Mute' last='true'/>
                 <rule logger='R.App.*'>{Sink("wild")}</rule>
                 <rule logger='R.Exact' last='true'>{Sink("exact")}</rule>
+                <rule logger='R.*' message='hush' action='Drop'>{Sink("dropped")}</rule>
                 <rule logger='R.*' level='WARN'>{Sink("single")}</rule>
                 <rule logger='R.*' minLevel='WARN' maxLevel='ERROR'>{Sink("range")}</rule>
                 <rule logger='R.*' levels='DEBUG, FATAL'>{Sink("list")}</rule>
@@ -226,6 +227,7 @@ namespace Tests.QLog
             QLogManager.GetLogger("R.Exact").LogDebug("e1");
             QLogManager.GetLogger("R.Mute").LogFatal("m");
             QLogManager.GetLogger("R.Src.Log").LogError("s1");
+            QLogManager.GetLogger("R.Quiet").LogError("hush");
             QLogManager.GetLogger("R.Other").LogFatal("keep it");
             QLogManager.GetLogger("R.Any").LogInfo("secret");
             QLogManager.GetLogger("R.Any").LogInfo("vip secret");
