@@ -59,6 +59,22 @@ namespace Tests.QLog
         }
 
         [Fact]
+        public void FlushWhileWritingKeepsEveryEntry()
+        {
+            var log = QLogManager.GetLogger("race");
+            QLogManager.LoadConfigXml($"<qlog><rule logger='race'>{Sink("race")}</rule></qlog>");
+            var done = false;
+            var flusher = new Thread(() => { while (!Volatile.Read(ref done)) { QLogManager.FlushAll(); Thread.Sleep(1); } });
+            flusher.Start();
+            for (int i = 0; i < 5000; i++) log.LogInfo("entry " + i);
+            Volatile.Write(ref done, true);
+            flusher.Join();
+            Close();
+            var lines = Read("^race").Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
+            Assert.Equal(Enumerable.Range(0, 5000).Select(i => "race INFO entry " + i), lines);
+        }
+
+        [Fact]
         public void ConsoleAndColorConsoleWriteEntries()
         {
             var output = new StringWriter();

@@ -76,6 +76,11 @@ namespace QLog.Sinks
         static Timer flushTimer;         
         private const int BUFFERSIZE = 65536;        
         private FileStream logStream;
+        /// <summary>
+        /// Taken around the writes, flushes and close of logStream, so a flush from the timer or
+        /// another thread never runs in the middle of a write or a close.
+        /// </summary>
+        private readonly object streamLock = new object();
         private bool isInitialized;
         private int writeCount = 0;
         /// <summary>
@@ -362,35 +367,40 @@ namespace QLog.Sinks
             if (!isInitialized)
                 Init();
 
-            // no log open
-            if (!isOpen)
-                return;
+            lock (streamLock) {
+                // no log open
+                if (!isOpen)
+                    return;
 
-            logStream.Write(data,0,data.Length);
-            currentFileSize += data.Length;
-            writeCount++;        
+                logStream.Write(data,0,data.Length);
+                currentFileSize += data.Length;
+                writeCount++;
+            }
         }
 
         internal override void FlushBuffer()
         {
             try {
-                if (!isOpen) {
-                    return;
+                lock (streamLock) {
+                    if (!isOpen) {
+                        return;
+                    }
+
+                    logStream.Flush(true);
                 }
-                
-                logStream.Flush(true);
-                
             } catch{ }
         }
 
         internal override void Close() {
             try {
-                QLogLog.Log("Closed " + logFileName);
-                // base.Close writes the footer and flushes while logStream is still open; closing
-                // the stream first would lose the footer.
-                base.Close();
-                logStream.Close();
-                logStream = null;
+                lock (streamLock) {
+                    QLogLog.Log("Closed " + logFileName);
+                    // base.Close writes the footer and flushes while logStream is still open; closing
+                    // the stream first would lose the footer.
+                    base.Close();
+                    logStream.Close();
+                    logStream = null;
+                }
             } catch { }
         }
 
