@@ -114,9 +114,9 @@ namespace QLog.Sinks
             setAsync(async);            
         }
         ~QLogSink() {
-            // The finalizer passes true, so it runs Close and stops the queue during finalization
-            // as well.
-            Dispose(true);
+            // The finalizer passes false: the queue and the stream may be finalized already, so
+            // it leaves them alone.
+            Dispose(false);
         }
         public void Dispose() {
             Dispose(true);
