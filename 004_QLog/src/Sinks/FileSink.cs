@@ -70,10 +70,9 @@ namespace QLog.Sinks
 
 
         /// <summary>
-        /// Static, so every FileSink instance shares this field; initializing a second sink
-        /// replaces the timer reference held for the first one.
+        /// Each sink keeps its own timer, started by Init and released by Dispose.
         /// </summary>
-        static Timer flushTimer;         
+        Timer flushTimer;         
         private const int BUFFERSIZE = 65536;        
         private FileStream logStream;
         /// <summary>
@@ -389,6 +388,13 @@ namespace QLog.Sinks
                     logStream.Flush(true);
                 }
             } catch{ }
+        }
+
+        protected override void Dispose(bool disposing) {
+            // Released here, not in Close, which a rotation calls too.
+            if (disposing)
+                flushTimer?.Dispose();
+            base.Dispose(disposing);
         }
 
         internal override void Close() {
