@@ -518,7 +518,7 @@ namespace QLog.Layouts
             if (len > 0)
                 text = Constants.regexNewLine.Replace(text, "$1" + indent);     // inserts the right number of spaces after each newline
             else
-                text = Regex.Replace(text, @"(^|\r\n|\n|\r)" + c + "{1," + -len + "}", "$1");
+                text = Regex.Replace(text, @"(^|\r\n|\n|\r)" + Regex.Escape(c.ToString()) + "{1," + -len + "}", "$1");
 
             if (len > 0)
                 text = indent + text;   // and a leading indent for the first line (why have a fence if you don't sit on it?)
