@@ -1927,7 +1927,9 @@ namespace JaldaTro
             try
             {
                 fileName = fileName.Replace(" ", string.Empty);
-                string extension = String.IsNullOrEmpty(Path.GetExtension(downloadURL)) ? ".exe" : Path.GetExtension(downloadURL);
+                string extension = Path.GetExtension(downloadURL);
+                if (String.IsNullOrEmpty(extension))
+                    extension = ".exe";
                 string downloadPath = Path.Combine(Path.GetTempPath(), fileName + extension);
 
                 // If proper framework version for different runtime is not installed, then install it

@@ -68,10 +68,11 @@ namespace JaldaTro
                 // Each pass replaces the next $Env{NAME} with the process variable or an empty
                 // string; the search goes on after the inserted value, so a value that itself
                 // contains $Env{...} is kept as it is.
+                Regex envPattern = new Regex(@"\$Env\{([^\}]+)\}");
                 int start = 0;
                 while (true)
                 {
-                    Match match = new Regex(@"\$Env\{([^\}]+)\}").Match(text, start);
+                    Match match = envPattern.Match(text, start);
                     if (!match.Success)
                     {
                         break;
